@@ -1,0 +1,46 @@
+using System;
+using System.Windows.Forms;
+
+namespace animatedgifeditor
+{
+    public class NumericUpDownEx : NumericUpDown
+    {
+        public string Unit { get; set; }
+
+        public NumericUpDownEx()
+        {
+
+        }
+
+        public decimal ValueFromText
+        {
+            get
+            {
+                decimal result = 0;
+                // The child at index 1 is cast to TextBox and parsed with the current culture.
+                // Text carrying the unit, such as "12 px", fails to parse, so Value is returned.
+                string text = ((TextBox)Controls[1]).Text;
+                if (!Decimal.TryParse(text, out result))
+                {
+                    result = Value;
+                }
+                
+                return result;
+            }
+        }
+
+
+
+        protected override void UpdateEditText()
+        {
+            if (string.IsNullOrEmpty(Unit))
+            {
+                Text = Value.ToString();
+            }
+            else
+            {
+                Text = Value + " " + Unit;
+            }
+        }
+    }
+}
