@@ -87,7 +87,6 @@ namespace animatedgifrecorder
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
             this.MinimumSize = new System.Drawing.Size(10, 10);
             this.Name = "RecordArea";
-            this.ShowIcon = false;
             this.ShowInTaskbar = false;
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "RecordArea";
@@ -535,7 +534,6 @@ namespace animatedgifrecorder
 			
 			this.Region = rcRegion;
 			// Release
-			rcRegion.Dispose();
 			rcData.Dispose();
 			StopShot = false;
 		}
