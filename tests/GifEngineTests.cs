@@ -7,7 +7,7 @@ using Xunit;
 
 public class GifEngineTests : IDisposable
 {
-    static readonly Color Key = Color.FromArgb(255, 1, 2, 3);
+    static readonly Color Key = animatedgifrecorder.AppSettings.TransparentColor;
     readonly string _dir = Path.Combine(Path.GetTempPath(), "gifengine-" + Guid.NewGuid().ToString("N"));
 
     public GifEngineTests()
