@@ -776,7 +776,7 @@ namespace animatedgifrecorder
                     {
                         if (previousFrameLast == 0)
                             frame.TransparentColour = Color.Empty;
-                        frame.DisposalMethod = DisposalMethod.RestoreToBackgroundColor;
+                        frame.DisposalMethod = DisposalMethod.DoNotDispose;
                         
                         int msPerIteration = (int)(new decimal(100) / FPS);
                         lock(_bitmapIterations)
@@ -831,8 +831,8 @@ namespace animatedgifrecorder
 
                 if (!string.IsNullOrEmpty(_gifFile))
                 {
-                    Bitmap gifBitmap = new Bitmap(_outputStream);
-                    gifBitmap.Save(_gifFile);
+                    // The encoder's bytes as they are (.NET saves an unchanged animated GIF so; libgdiplus re-encodes it)
+                    File.WriteAllBytes(_gifFile, ((MemoryStream)_outputStream).ToArray());
                     _outputStream.Dispose();
                     _parentForm.GifCompleted(_gifFile);
                 }
