@@ -637,6 +637,7 @@ namespace animatedgifrecorder
                         if (currentQuantizedBitmapIndex == 0 && !currHasTransparent)
                         {
                             bitmapCurrent = BitmapOperations.CreateNonIndexedImage(bitmapNext);
+                            _lastBitmap = new Bitmap(bitmapCurrent);
                         }
 
                         //Try to find different pixels with previous bitmap
