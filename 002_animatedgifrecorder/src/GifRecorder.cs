@@ -626,7 +626,7 @@ namespace animatedgifrecorder
                     }
                     if (bitmapNext != null)
                     {
-                        int paletteColorCount = bitmapNext.Palette.Entries.Length;
+                        int paletteColorCount = _colors;
                         currHasTransparent = PaletteHasColor(bitmapNext.Palette, AppSettings.TransparentColor);
 
                         //Create non-indexed image from the current bitmap

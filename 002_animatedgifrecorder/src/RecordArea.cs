@@ -88,7 +88,7 @@ namespace animatedgifrecorder
             this.MinimumSize = new System.Drawing.Size(10, 10);
             this.Name = "RecordArea";
             this.ShowInTaskbar = false;
-            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
+            this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.Text = "RecordArea";
             this.TopMost = true;
             this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.RecordArea_FormClosed);
