@@ -12,6 +12,7 @@ namespace animatedgifeditor
     using System.Runtime.InteropServices;
     using System.Windows.Media.Imaging;
     using System.Windows.Forms;
+    using DisposalMethod = animatedgifeditor.DisposalMethodItem;
 
     public partial class Editor : Form
     {

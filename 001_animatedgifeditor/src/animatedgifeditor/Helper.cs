@@ -1,0 +1,126 @@
+namespace animatedgifeditor
+{
+    using System;
+    using System.Drawing;
+    using System.Drawing.Imaging;
+    using System.IO;
+    using System.Windows.Forms;
+    using System.Windows.Forms.Design;
+
+    /// <summary>
+    /// Вид экспортируемой HTML-страницы
+    /// </summary>
+    internal enum MenuExportToHtml
+    {
+        ExportToHtml,
+        ExportToHtml5,
+        ExportToCustomHtml
+    }
+
+    /// <summary>
+    /// Сообщение о шаге длительной операции
+    /// </summary>
+    public delegate void ProgressDelegate(object sender);
+
+    internal static class Helper
+    {
+        private const int PropertyTagFrameDelay = 0x5100;
+
+        /// <summary>
+        /// Загружает изображение, не блокируя файл. У многокадрового GIF каждый кадр получает в свойстве 0x5100
+        /// массив задержек всех кадров (4 байта на кадр), как в GDI+ Windows.
+        /// </summary>
+        /// <returns>null, если файл не читается как изображение</returns>
+        public static Bitmap LoadBitmap(string path)
+        {
+            Bitmap bitmap;
+            try
+            {
+                // The stream stays with the bitmap: GDI+ may read frames from it later.
+                bitmap = new Bitmap(new MemoryStream(File.ReadAllBytes(path)));
+            }
+            catch
+            {
+                return null;
+            }
+
+            if (bitmap.RawFormat.Equals(ImageFormat.Gif) && Array.IndexOf(bitmap.PropertyIdList, PropertyTagFrameDelay) >= 0)
+            {
+                FrameDimension frameDimension = new FrameDimension(bitmap.FrameDimensionsList[0]);
+                int frameCount = bitmap.GetFrameCount(frameDimension);
+                // libgdiplus gives only the active frame's delay; the array of every frame's delay is joined here.
+                if (frameCount > 1 && bitmap.GetPropertyItem(PropertyTagFrameDelay).Value.Length < 4 * frameCount)
+                {
+                    byte[] delays = new byte[4 * frameCount];
+                    for (int i = 0; i < frameCount; i++)
+                    {
+                        bitmap.SelectActiveFrame(frameDimension, i);
+                        byte[] delay = bitmap.GetPropertyItem(PropertyTagFrameDelay).Value;
+                        Array.Copy(delay, 0, delays, 4 * i, Math.Min(4, delay.Length));
+                    }
+                    for (int i = 0; i < frameCount; i++)
+                    {
+                        bitmap.SelectActiveFrame(frameDimension, i);
+                        PropertyItem item = bitmap.GetPropertyItem(PropertyTagFrameDelay);
+                        item.Value = delays;
+                        item.Len = delays.Length;
+                        bitmap.SetPropertyItem(item);
+                    }
+                    bitmap.SelectActiveFrame(frameDimension, 0);
+                }
+            }
+            return bitmap;
+        }
+
+        /// <summary>
+        /// Новое имя файла во временной папке программы
+        /// </summary>
+        public static string TempFileName()
+        {
+            return Path.Combine(AppSettings.AppTempFolder, Guid.NewGuid().ToString("N") + ".tmp");
+        }
+    }
+
+    /// <summary>
+    /// Поле ввода числа (NumericUpDownEx) на панели инструментов
+    /// </summary>
+    [ToolStripItemDesignerAvailability(ToolStripItemDesignerAvailability.ToolStrip)]
+    internal class ToolStripNumericUpDown : ToolStripControlHost
+    {
+        public ToolStripNumericUpDown()
+            : base(new NumericUpDownEx())
+        {
+        }
+
+        public event EventHandler ValueChanged;
+
+        public NumericUpDownEx NumericUpDown
+        {
+            get { return (NumericUpDownEx)Control; }
+        }
+
+        public decimal Value
+        {
+            get { return NumericUpDown.Value; }
+            set { NumericUpDown.Value = value; }
+        }
+
+        protected override void OnSubscribeControlEvents(Control control)
+        {
+            base.OnSubscribeControlEvents(control);
+            ((NumericUpDown)control).ValueChanged += new EventHandler(NumericUpDown_ValueChanged);
+        }
+
+        protected override void OnUnsubscribeControlEvents(Control control)
+        {
+            base.OnUnsubscribeControlEvents(control);
+            ((NumericUpDown)control).ValueChanged -= new EventHandler(NumericUpDown_ValueChanged);
+        }
+
+        private void NumericUpDown_ValueChanged(object sender, EventArgs e)
+        {
+            if (ValueChanged != null)
+                ValueChanged(this, e);
+        }
+    }
+}
