@@ -37,6 +37,7 @@ namespace animatedgifeditor
         private Image _animatedImage;
         private static Image _animatedImageClone;
         private FileSystemWatcher _imageFileWatcher;
+        private FileSystemWatcher _styleFileWatcher;
         private gifengine.GifDecoder _decoder;
         private decimal _duration;
         private Stream _outputStream;
@@ -81,6 +82,7 @@ namespace animatedgifeditor
             if (string.IsNullOrEmpty(_startFile))
             {
                 NewEmpty();
+                CreateFileWatchers();
             }
             else if (File.Exists(_startFile))
             {
@@ -90,6 +92,7 @@ namespace animatedgifeditor
             {
                 MessageBox.Show("Файл " + _startFile + " не существует!", AppSettings.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 NewEmpty();
+                CreateFileWatchers();
             }
         }
 
@@ -115,12 +118,18 @@ namespace animatedgifeditor
                 _imageFileWatcher.Dispose();
                 _imageFileWatcher = null;
             }
+            if (_styleFileWatcher != null)
+            {
+                _styleFileWatcher.Dispose();
+                _styleFileWatcher = null;
+            }
             ClearTempFolder();
         }
 
         private void tsbtnNew_Click(object sender, EventArgs e)
         {
             NewEmpty();
+            CreateFileWatchers();
         }
 
         private void tssbOpen_ButtonClick(object sender, EventArgs e)
@@ -398,11 +407,15 @@ namespace animatedgifeditor
         private static Bitmap GetVisualImageWithoutSubtitle(int frameIndex)
         {
             ImageInfo imageInfo = _images[frameIndex];
-            if (!File.Exists(imageInfo.ImageFile) && !string.IsNullOrEmpty(_gifImageFileClone) && _animatedImageClone != null)
+            if (!File.Exists(imageInfo.ImageFile) && File.Exists(_gifImageFileClone))
             {
+                // The size of the GIF's logical screen is read from its header (bytes 6-9).
+                byte[] header = new byte[10];
+                using (FileStream stream = File.OpenRead(_gifImageFileClone))
+                    stream.Read(header, 0, header.Length);
                 using (gifengine.GifDecoder decoder = new gifengine.GifDecoder(_gifImageFileClone))
                 {
-                    SaveVisualImages(decoder, _animatedImageClone.Size, true);
+                    SaveVisualImages(decoder, new Size(header[6] | (header[7] << 8), header[8] | (header[9] << 8)), true);
                 }
             }
 
@@ -528,22 +541,152 @@ namespace animatedgifeditor
         }
 
         /// <summary>
-        /// Следит за файлом стиля субтитров открытого GIF
+        /// Следит за файлами изображений кадров (кадр, измененный во внешнем редакторе, перечитывается)
+        /// и за файлом стиля субтитров открытого GIF
         /// </summary>
         private void CreateFileWatchers()
         {
             if (_imageFileWatcher != null)
-            {
                 _imageFileWatcher.Dispose();
-                _imageFileWatcher = null;
-            }
-
-            _imageFileWatcher = new FileSystemWatcher(Path.GetDirectoryName(_filename), Path.GetFileName(Path.ChangeExtension(_filename, ".css")));
+            _imageFileWatcher = new FileSystemWatcher(AppSettings.AppTempFolder);
             _imageFileWatcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.Size;
             _imageFileWatcher.SynchronizingObject = this;
-            _imageFileWatcher.Changed += new FileSystemEventHandler(StyleFile_Changed);
-            _imageFileWatcher.Created += new FileSystemEventHandler(StyleFile_Changed);
+            _imageFileWatcher.Changed += new FileSystemEventHandler(ImageFile_Changed);
+            _imageFileWatcher.Created += new FileSystemEventHandler(ImageFile_Changed);
+            _imageFileWatcher.Renamed += new RenamedEventHandler(ImageFile_Changed);
             _imageFileWatcher.EnableRaisingEvents = true;
+
+            if (_styleFileWatcher != null)
+                _styleFileWatcher.Dispose();
+            _styleFileWatcher = null;
+            if (_filename == _newAnimatedGifName)
+                return;
+            _styleFileWatcher = new FileSystemWatcher(Path.GetDirectoryName(_filename), Path.GetFileName(Path.ChangeExtension(_filename, ".css")));
+            _styleFileWatcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.Size;
+            _styleFileWatcher.SynchronizingObject = this;
+            _styleFileWatcher.Changed += new FileSystemEventHandler(StyleFile_Changed);
+            _styleFileWatcher.Created += new FileSystemEventHandler(StyleFile_Changed);
+            _styleFileWatcher.EnableRaisingEvents = true;
+        }
+
+        /// <summary>
+        /// Файл изображения кадра изменен: визуальное изображение кадра строится заново. Запись самого редактора
+        /// (изображение кадра, дающее то же визуальное изображение) изменением не считается.
+        /// </summary>
+        private void ImageFile_Changed(object sender, FileSystemEventArgs e)
+        {
+            int frameIndex = _frames.FindIndex(frame => frame.ImageInfo.ImageFile == e.FullPath);
+            if (frameIndex < 0 || frameIndex >= _images.Count)
+                return;
+
+            Bitmap visualImage;
+            try
+            {
+                visualImage = RenderVisualImage(frameIndex);
+            }
+            catch
+            {
+                // The file is still being written; its next change is handled.
+                return;
+            }
+
+            using (visualImage)
+            {
+                using (Bitmap currentImage = GetVisualImageWithoutSubtitle(frameIndex))
+                {
+                    if (SameImage(visualImage, currentImage))
+                        return;
+                }
+                visualImage.Save(_images[frameIndex].ImageFile, ImageFormat.Png);
+            }
+
+            _frames[frameIndex].IndexedImageFile = null;
+            SetDirty();
+            if (_itemsSelectedIndex.Count > 0 && _itemsSelectedIndex[_itemsSelectedIndex.Count - 1] == frameIndex)
+                DisplaySelectedFrame();
+        }
+
+        /// <summary>
+        /// Визуальное изображение кадра из файла его изображения: кадр накладывается на то, что оставил предыдущий кадр
+        /// </summary>
+        private Bitmap RenderVisualImage(int frameIndex)
+        {
+            Frame frame = _frames[frameIndex];
+            Bitmap visualImage = VisualImageBefore(frameIndex);
+            using (Bitmap frameImage = Helper.LoadBitmap(frame.ImageInfo.ImageFile))
+            using (Bitmap image = animatedgifrecorder.BitmapOperations.CreateNonIndexedImage(frameImage))
+            {
+                if (!frame.TransparentColour.IsEmpty)
+                    image.MakeTransparent(frame.TransparentColour);
+                Point position = (image.Size == visualImage.Size) ? Point.Empty : frame.Position;
+                using (Graphics g = Graphics.FromImage(visualImage))
+                {
+                    g.DrawImage(image, new Rectangle(position, image.Size));
+                }
+            }
+            return visualImage;
+        }
+
+        /// <summary>
+        /// Изображение, на которое ложится кадр: визуальное изображение предыдущего кадра после его обработки
+        /// </summary>
+        private Bitmap VisualImageBefore(int frameIndex)
+        {
+            if (frameIndex == 0)
+            {
+                using (Bitmap first = GetVisualImageWithoutSubtitle(0))
+                    return new Bitmap(first.Width, first.Height, PixelFormat.Format32bppArgb);
+            }
+
+            Frame previous = _frames[frameIndex - 1];
+            if (previous.DisposalMethod == gifengine.DisposalMethod.RestoreToPrevious)
+                return VisualImageBefore(frameIndex - 1);
+
+            Bitmap image = GetVisualImageWithoutSubtitle(frameIndex - 1);
+            if (previous.DisposalMethod == gifengine.DisposalMethod.RestoreToBackgroundColor)
+            {
+                using (Bitmap previousImage = Helper.LoadBitmap(previous.ImageInfo.ImageFile))
+                using (Graphics g = Graphics.FromImage(image))
+                {
+                    Point position = (previousImage.Size == image.Size) ? Point.Empty : previous.Position;
+                    g.SetClip(new Rectangle(position, previousImage.Size));
+                    g.Clear(Color.Transparent);
+                }
+            }
+            return image;
+        }
+
+        /// <summary>
+        /// Совпадают ли изображения точка в точку (полностью прозрачные точки считаются равными)
+        /// </summary>
+        private static bool SameImage(Bitmap image1, Bitmap image2)
+        {
+            if (image1.Size != image2.Size)
+                return false;
+            Rectangle area = new Rectangle(Point.Empty, image1.Size);
+            BitmapData data1 = image1.LockBits(area, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            BitmapData data2 = image2.LockBits(area, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            try
+            {
+                int[] row1 = new int[area.Width];
+                int[] row2 = new int[area.Width];
+                for (int y = 0; y < area.Height; y++)
+                {
+                    System.Runtime.InteropServices.Marshal.Copy(new IntPtr(data1.Scan0.ToInt64() + (long)y * data1.Stride), row1, 0, area.Width);
+                    System.Runtime.InteropServices.Marshal.Copy(new IntPtr(data2.Scan0.ToInt64() + (long)y * data2.Stride), row2, 0, area.Width);
+                    for (int x = 0; x < area.Width; x++)
+                    {
+                        if (row1[x] != row2[x] && ((row1[x] >> 24) != 0 || (row2[x] >> 24) != 0))
+                            return false;
+                    }
+                }
+            }
+            finally
+            {
+                image1.UnlockBits(data1);
+                image2.UnlockBits(data2);
+            }
+            return true;
         }
 
         private void AddFileToRecent(string fileName)

@@ -562,6 +562,7 @@ namespace animatedgifeditor
             this.Controls.Add(this.toolStrip1);
             this.Icon = global::animatedgifeditor.Properties.Resources.start;
             this.KeyPreview = true;
+            this.MinimumSize = new System.Drawing.Size(1000, 400);
             this.Name = "Editor";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "Animated Gif Editor";
