@@ -117,6 +117,24 @@ namespace animatedgifeditor
 
 		private void btnRegisterProduct_Click(object sender, EventArgs e)
 		{
+			string licenseKey = TextInputForm.Ask(this, "Enter License Key", "Введите лицензионный ключ:", string.Empty);
+			if (string.IsNullOrEmpty(licenseKey))
+				return;
+			using (ActivationForm activationForm = new ActivationForm("Активация лицензии...", licenseKey.Trim()))
+			{
+				activationForm.ActivateLicense();
+				if (activationForm.IsTimeOut)
+				{
+					MessageBox.Show("Сервер лицензий не ответил вовремя.", AppSettings.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+				}
+				else if (activationForm.IsActivated)
+				{
+					// The statuses are read again, and the editor's own check runs after them.
+					_retest = true;
+					this.Cursor = Cursors.WaitCursor;
+					LicenseValidation();
+				}
+			}
 		}
 
 		protected override void OnClosing(CancelEventArgs e)
@@ -149,6 +167,7 @@ namespace animatedgifeditor
 
 		private void btnBuyLicense_Click(object sender, System.EventArgs e)
 		{
+			Buy.GotoOrderPage();
 		}
 
 		private void btnHardwareId_Click(object sender, EventArgs e)

@@ -112,6 +112,9 @@ namespace animatedgifeditor
 			{
 				license.ActivateLicense(licenseKey);
 			});
+			// The handlers answer through Invoke, which needs the window handle: an answer that comes
+			// before ShowDialog has made it would be lost.
+			CreateHandle();
 			bw.RunWorkerAsync();
 			// ShowDialog blocks until a handler closes the form. Callers read the results through
 			// the properties after this returns.
