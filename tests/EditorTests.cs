@@ -153,9 +153,13 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         Editor editor = new Editor(gif);
         _editors.Add(editor);
-        editor.Show();
-        if (gif != null)
-            Pump(() => Frames(editor).Count > 0 && !Get<ToolStripProgressBar>(editor, "tspbProgress").Visible);
+        string message = Answer(DialogResult.OK, () =>
+        {
+            editor.Show();
+            if (gif != null)
+                Pump(() => Frames(editor).Count > 0 && !Get<ToolStripProgressBar>(editor, "tspbProgress").Visible);
+        });
+        Assert.Null(message);
         return editor;
     }
 
@@ -191,8 +195,12 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
 
     void Save(Editor editor, string file)
     {
-        Assert.True((bool)Call(editor, "SaveFileAs", file));
-        Pump(() => !Get<bool>(editor, "_dirty") && !Get<ToolStripProgressBar>(editor, "tspbProgress").Visible);
+        string message = Answer(DialogResult.OK, () =>
+        {
+            Assert.True((bool)Call(editor, "SaveFileAs", file));
+            Pump(() => !Get<bool>(editor, "_dirty") && !Get<ToolStripProgressBar>(editor, "tspbProgress").Visible);
+        });
+        Assert.Null(message);
     }
 
     [Fact]
@@ -300,17 +308,25 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
     {
         Editor editor = Start(MakeGif());
         ToolStripComboBox combo = Get<ToolStripComboBox>(editor, "tscboGifRepetitions");
-        combo.ComboBox.SelectedIndex = 0;
-        combo.ComboBox.SelectedIndex = -1;
 
+        // The user opens the options, types into the combo and closes the options again.
+        Call(editor, "tsddbOptions_DropDownOpening", null, EventArgs.Empty);
+        Call(editor, "tsddbOptions_DropDownOpened", null, EventArgs.Empty);
+        combo.ComboBox.SelectedIndex = -1;
         combo.Text = "много";
-        string message = Answer(DialogResult.OK, () => Call(editor, "Repetitions_Changed", null, EventArgs.Empty));
+        string message = Answer(DialogResult.OK, () => Call(editor, "tsddbOptions_DropDownClosed", null, EventArgs.Empty));
 
         Assert.Contains("введите целое число", message);
-        Assert.Equal("Зацикленно", combo.Text);
+        Assert.Equal("3", combo.Text);
+        Assert.False(Get<bool>(editor, "_dirty"));
+
+        Call(editor, "tsddbOptions_DropDownOpening", null, EventArgs.Empty);
+        Call(editor, "tsddbOptions_DropDownOpened", null, EventArgs.Empty);
+        combo.ComboBox.SelectedIndex = -1;
         combo.Text = "25";
-        Call(editor, "Repetitions_Changed", null, EventArgs.Empty);
+        Call(editor, "tsddbOptions_DropDownClosed", null, EventArgs.Empty);
         Assert.Equal(25, Get<int>(editor, "GifRepetitions"));
+        Assert.True(Get<bool>(editor, "_dirty"));
     }
 
     [Fact]
@@ -391,6 +407,7 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
                 g.FillRectangle(Brushes.White, 0, 0, 10, 30);
             half.Save(picture, ImageFormat.Png);
         }
+        Frames(editor)[0].DisposalMethod = gifengine.DisposalMethod.DoNotDispose;
         Select(editor, 0);
         List<SimplifiedGifFrame> images = new List<SimplifiedGifFrame>();
         object[] args = { picture, images };

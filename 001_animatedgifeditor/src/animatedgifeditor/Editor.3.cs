@@ -223,6 +223,12 @@ namespace animatedgifeditor
                 ChangeFrameShowMode();
         }
 
+        private void tsddbOptions_DropDownOpening(object sender, EventArgs e)
+        {
+            // The value shown when the menu opens is the accepted one; a refused value rolls back to it.
+            tscboGifRepetitions.Tag = tscboGifRepetitions.Text;
+        }
+
         private void tsmiGlobalColorTable_Click(object sender, EventArgs e)
         {
             AppSettings.GlobalColorTable = tsmiGlobalColorTable.Checked;

@@ -116,6 +116,8 @@ namespace animatedgifeditor
             this.tsddbHtml,
             this.tsddbSubtitles,
             this.tsddbOptions});
+            this.toolStrip1.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F);
+            this.toolStrip1.LayoutStyle = System.Windows.Forms.ToolStripLayoutStyle.Flow;
             this.toolStrip1.Location = new System.Drawing.Point(0, 0);
             this.toolStrip1.Name = "toolStrip1";
             this.toolStrip1.Size = new System.Drawing.Size(984, 25);
@@ -439,6 +441,7 @@ namespace animatedgifeditor
             this.tsddbOptions.Text = "Параметры";
             this.tsddbOptions.DropDownClosed += new System.EventHandler(this.tsddbOptions_DropDownClosed);
             this.tsddbOptions.DropDownOpened += new System.EventHandler(this.tsddbOptions_DropDownOpened);
+            this.tsddbOptions.DropDownOpening += new System.EventHandler(this.tsddbOptions_DropDownOpening);
             // 
             // tslGifRepetitions
             // 
@@ -451,9 +454,7 @@ namespace animatedgifeditor
             // 
             this.tscboGifRepetitions.Name = "tscboGifRepetitions";
             this.tscboGifRepetitions.Size = new System.Drawing.Size(121, 23);
-            this.tscboGifRepetitions.Tag = "Зацикленно";
             this.tscboGifRepetitions.ToolTipText = "Выберите значение или введите целое число";
-            this.tscboGifRepetitions.SelectedIndexChanged += new System.EventHandler(this.Repetitions_Changed);
             // 
             // tsmiGlobalColorTable
             // 

@@ -36,8 +36,16 @@ namespace animatedgifeditor
             Bitmap bitmap;
             try
             {
+                byte[] data = File.ReadAllBytes(path);
                 // The stream stays with the bitmap: GDI+ may read frames from it later.
-                bitmap = new Bitmap(new MemoryStream(File.ReadAllBytes(path)));
+                bitmap = new Bitmap(new MemoryStream(data));
+                if (bitmap.RawFormat.Equals(ImageFormat.Gif) && bitmap.FrameDimensionsList[0] == FrameDimension.Page.Guid && bitmap.GetFrameCount(FrameDimension.Page) > 1)
+                {
+                    // libgdiplus takes a GIF without the looping block for a multi-page image, which does not animate;
+                    // the copy it reads gets a looping block (the loop count itself is read with the GIF decoder).
+                    bitmap.Dispose();
+                    bitmap = new Bitmap(new MemoryStream(WithLoopingBlock(data)));
+                }
             }
             catch
             {
@@ -70,6 +78,22 @@ namespace animatedgifeditor
                 }
             }
             return bitmap;
+        }
+
+        /// <summary>
+        /// Копия GIF с блоком NETSCAPE2.0 (бесконечный повтор) после глобальной таблицы цветов
+        /// </summary>
+        private static byte[] WithLoopingBlock(byte[] gif)
+        {
+            int position = 13;
+            if ((gif[10] & 0x80) != 0)
+                position += 3 * (2 << (gif[10] & 7));
+            byte[] block = { 0x21, 0xFF, 0x0B, (byte)'N', (byte)'E', (byte)'T', (byte)'S', (byte)'C', (byte)'A', (byte)'P', (byte)'E', (byte)'2', (byte)'.', (byte)'0', 0x03, 0x01, 0x00, 0x00, 0x00 };
+            byte[] result = new byte[gif.Length + block.Length];
+            Array.Copy(gif, result, position);
+            Array.Copy(block, 0, result, position, block.Length);
+            Array.Copy(gif, position, result, position + block.Length, gif.Length - position);
+            return result;
         }
 
         /// <summary>
