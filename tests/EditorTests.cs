@@ -40,9 +40,18 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
 
     public void Dispose()
     {
+        // The editors are closed as a user closes them (without unsaved changes), which stops their file watchers.
         foreach (Editor editor in _editors)
+        {
+            Set(editor, "_dirty", false);
+            editor.Close();
             editor.Dispose();
-        Application.DoEvents();
+        }
+        for (int i = 0; i < 20; i++)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
         foreach (string file in Directory.GetFiles(_dir))
             File.SetAttributes(file, FileAttributes.Normal);
         Directory.Delete(_dir, true);

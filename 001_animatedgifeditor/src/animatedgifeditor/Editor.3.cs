@@ -30,12 +30,11 @@ namespace animatedgifeditor
         private bool _isFileOpenOperation = false;
         private bool _isCloseOperation = false;
         private string _filename;
-        // Copy of the GIF the missing visual images are built from (ReLoadGif).
-        private static string _gifImageFileClone;
+        private string _gifImageFileClone;
         private string _lastCopyOfFile;
         private readonly string _newAnimatedGifName = "Новый.gif";
         private Image _animatedImage;
-        private static Image _animatedImageClone;
+        private Image _animatedImageClone;
         private FileSystemWatcher _imageFileWatcher;
         private FileSystemWatcher _styleFileWatcher;
         private gifengine.GifDecoder _decoder;
@@ -245,14 +244,11 @@ namespace animatedgifeditor
         }
 
         /// <summary>
-        /// Файл стиля субтитров изменен: изображения кадров строятся заново
+        /// Файл стиля субтитров изменен: выделенный кадр показывается с субтитром в новом стиле
         /// </summary>
         private void StyleFile_Changed(object sender, FileSystemEventArgs e)
         {
-            if (_animatedImage != null)
-                ReLoadGif();
-            else
-                DisplaySelectedFrame();
+            DisplaySelectedFrame();
         }
 
         #endregion
@@ -407,24 +403,11 @@ namespace animatedgifeditor
         }
 
         /// <summary>
-        /// Визуальное изображение кадра (кадр целиком, как он виден при проигрывании) без субтитра.
-        /// Недостающее изображение строится из копии GIF.
+        /// Визуальное изображение кадра (кадр целиком, как он виден при проигрывании) без субтитра
         /// </summary>
         private static Bitmap GetVisualImageWithoutSubtitle(int frameIndex)
         {
             ImageInfo imageInfo = _images[frameIndex];
-            if (!File.Exists(imageInfo.ImageFile) && File.Exists(_gifImageFileClone))
-            {
-                // The size of the GIF's logical screen is read from its header (bytes 6-9).
-                byte[] header = new byte[10];
-                using (FileStream stream = File.OpenRead(_gifImageFileClone))
-                    stream.Read(header, 0, header.Length);
-                using (gifengine.GifDecoder decoder = new gifengine.GifDecoder(_gifImageFileClone))
-                {
-                    SaveVisualImages(decoder, new Size(header[6] | (header[7] << 8), header[8] | (header[9] << 8)), true);
-                }
-            }
-
             Bitmap image = Helper.LoadBitmap(imageInfo.ImageFile);
             if ((image.PixelFormat & PixelFormat.Indexed) != 0)
             {
@@ -440,8 +423,7 @@ namespace animatedgifeditor
         /// Строит кадры GIF целиком, накладывая каждый кадр на предыдущие по правилам способа обработки,
         /// и записывает их в файлы визуальных изображений (ImageInfo.FrameIndex - номер кадра в GIF)
         /// </summary>
-        /// <param name="onlyMissing">записывать только отсутствующие файлы</param>
-        private static void SaveVisualImages(gifengine.GifDecoder decoder, Size screenSize, bool onlyMissing)
+        private static void SaveVisualImages(gifengine.GifDecoder decoder, Size screenSize)
         {
             Dictionary<int, ImageInfo> imagesByFrame = new Dictionary<int, ImageInfo>();
             foreach (ImageInfo imageInfo in _images)
@@ -471,7 +453,7 @@ namespace animatedgifeditor
                     }
 
                     ImageInfo imageInfo;
-                    if (imagesByFrame.TryGetValue(i, out imageInfo) && !(onlyMissing && File.Exists(imageInfo.ImageFile)))
+                    if (imagesByFrame.TryGetValue(i, out imageInfo))
                     {
                         canvas.Save(imageInfo.ImageFile, ImageFormat.Png);
                         imageInfo.ImageSize = canvas.Size;
@@ -742,7 +724,7 @@ namespace animatedgifeditor
         /// </summary>
         private void DecodeProcedure()
         {
-            SaveVisualImages(_decoder, _animatedImage.Size, false);
+            SaveVisualImages(_decoder, _animatedImage.Size);
             progressTimer.Start();
         }
 
