@@ -11,19 +11,36 @@ using System.Windows.Forms;
 using animatedgifeditor;
 using Xunit;
 
-// The editor keeps its settings in the user's application data folder and its frame files in the temp
-// folder; what the tests create there is removed afterwards.
+// The editor keeps its settings and recent files in the user's application data folder and its frame files in
+// the temp folder; the tests put back what was there.
 public class EditorFixture : IDisposable
 {
-    readonly bool _appDataExisted = Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Animated Gif Editor"));
-    readonly bool _tempExisted = Directory.Exists(Path.Combine(Path.GetTempPath(), "animatedgifeditor"));
+    static readonly string AppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Animated Gif Editor");
+    static readonly string Temp = Path.Combine(Path.GetTempPath(), "animatedgifeditor");
+    readonly bool _appDataExisted = Directory.Exists(AppData);
+    readonly bool _tempExisted = Directory.Exists(Temp);
+    readonly Dictionary<string, byte[]> _files = new Dictionary<string, byte[]>();
+
+    public EditorFixture()
+    {
+        foreach (string name in new[] { "Animated Gif Editor.config", "recent.txt" })
+            _files[name] = File.Exists(Path.Combine(AppData, name)) ? File.ReadAllBytes(Path.Combine(AppData, name)) : null;
+    }
 
     public void Dispose()
     {
         if (!_appDataExisted)
-            Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Animated Gif Editor"), true);
+            Directory.Delete(AppData, true);
+        else
+            foreach (KeyValuePair<string, byte[]> file in _files)
+            {
+                if (file.Value != null)
+                    File.WriteAllBytes(Path.Combine(AppData, file.Key), file.Value);
+                else
+                    File.Delete(Path.Combine(AppData, file.Key));
+            }
         if (!_tempExisted)
-            Directory.Delete(Path.Combine(Path.GetTempPath(), "animatedgifeditor"), true);
+            Directory.Delete(Temp, true);
     }
 }
 
@@ -36,6 +53,8 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
     public EditorTests()
     {
         Directory.CreateDirectory(_dir);
+        // Backups of saved GIFs go into the last used folder.
+        AppSettings.AnimatedGifLastUsedFolder = _dir;
     }
 
     public void Dispose()
@@ -52,7 +71,7 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
             Application.DoEvents();
             Thread.Sleep(10);
         }
-        foreach (string file in Directory.GetFiles(_dir))
+        foreach (string file in Directory.GetFiles(_dir, "*", SearchOption.AllDirectories))
             File.SetAttributes(file, FileAttributes.Normal);
         Directory.Delete(_dir, true);
     }
@@ -374,11 +393,9 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
         Assert.True(Get<bool>(editor, "_dirty"));
         string backup = Get<string>(editor, "_lastCopyOfFile");
         Assert.Equal(length, new FileInfo(backup).Length);
-        File.Delete(backup);
         File.SetAttributes(gif, FileAttributes.Normal);
         Call(editor, "tsbtnSave_Click", null, EventArgs.Empty);
         Pump(() => !Get<bool>(editor, "_dirty"));
-        File.Delete(Get<string>(editor, "_lastCopyOfFile"));
         Assert.Equal(new[] { 20, 20, 30, 40 }, Delays(Start(gif)));
     }
 

@@ -262,7 +262,7 @@ namespace animatedgifeditor
             {
                 string styleFile = Path.ChangeExtension(_filename, ".css");
                 if (!File.Exists(styleFile))
-                    File.WriteAllText(styleFile, CssText(), Encoding.UTF8);
+                    File.WriteAllText(styleFile, CssText(), new UTF8Encoding(false));
                 return styleFile;
             }
         }
@@ -499,14 +499,12 @@ namespace animatedgifeditor
         private void ExportSubtitles(string fileName)
         {
             CultureInfo ci = new CultureInfo("en-US");
-            decimal cumulativeTime = 0;
             using (StreamWriter sw = new StreamWriter(fileName, false, Encoding.UTF8))
             {
-                foreach (Frame frame in _frames)
+                for (int i = 0; i < _frames.Count; i++)
                 {
-                    if (!string.IsNullOrEmpty(frame.Subtitle))
-                        sw.WriteLine(cumulativeTime.ToString(ci) + " " + frame.Subtitle);
-                    cumulativeTime += (decimal)frame.Delay / 100;
+                    if (!string.IsNullOrEmpty(_frames[i].Subtitle))
+                        sw.WriteLine(CalculateCumulativeTime(i).ToString(ci) + " " + _frames[i].Subtitle);
                 }
             }
         }
@@ -994,7 +992,7 @@ namespace animatedgifeditor
                 .Replace("[=stopimage]", stopImage)
                 .Replace("[=audio]", string.IsNullOrEmpty(audioFile) ? string.Empty : RelativeUrl(pageFolder, audioFile))
                 .Replace("[=css]", css);
-            File.WriteAllText(htmlFile, html, Encoding.UTF8);
+            File.WriteAllText(htmlFile, html, new UTF8Encoding(false));
         }
 
         /// <summary>
