@@ -600,9 +600,21 @@ namespace animatedgifeditor
                 visualImage.Save(_images[frameIndex].ImageFile, ImageFormat.Png);
             }
 
+            // The frames drawn over this one are built again, up to the first that comes out the same.
+            for (int next = frameIndex + 1; next < _frames.Count && next < _images.Count; next++)
+            {
+                using (Bitmap nextImage = RenderVisualImage(next))
+                using (Bitmap currentImage = GetVisualImageWithoutSubtitle(next))
+                {
+                    if (SameImage(nextImage, currentImage))
+                        break;
+                    nextImage.Save(_images[next].ImageFile, ImageFormat.Png);
+                }
+            }
+
             _frames[frameIndex].IndexedImageFile = null;
             SetDirty();
-            if (_itemsSelectedIndex.Count > 0 && _itemsSelectedIndex[_itemsSelectedIndex.Count - 1] == frameIndex)
+            if (_itemsSelectedIndex.Count > 0 && _itemsSelectedIndex[_itemsSelectedIndex.Count - 1] >= frameIndex)
                 DisplaySelectedFrame();
         }
 

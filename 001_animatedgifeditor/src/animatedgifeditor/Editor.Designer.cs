@@ -198,6 +198,7 @@ namespace animatedgifeditor
             this.tsbtnEditImage.Name = "tsbtnEditImage";
             this.tsbtnEditImage.Text = "Изменить";
             this.tsbtnEditImage.ToolTipText = "Открыть кадр в графическом редакторе";
+            this.tsbtnEditImage.Click += new System.EventHandler(this.tsbtnEditImage_Click);
             // 
             // tsbtnWriteSubtitle
             // 
@@ -206,6 +207,7 @@ namespace animatedgifeditor
             this.tsbtnWriteSubtitle.Name = "tsbtnWriteSubtitle";
             this.tsbtnWriteSubtitle.Text = "Субтитр";
             this.tsbtnWriteSubtitle.ToolTipText = "Написать субтитр выделенных кадров";
+            this.tsbtnWriteSubtitle.Click += new System.EventHandler(this.tsbtnWriteSubtitle_Click);
             // 
             // toolStripSeparator2
             // 
@@ -312,6 +314,7 @@ namespace animatedgifeditor
             this.tsmiImage.Name = "tsmiImage";
             this.tsmiImage.Size = new System.Drawing.Size(260, 22);
             this.tsmiImage.Text = "Кадр как изображение";
+            this.tsmiImage.Click += new System.EventHandler(this.tsmiImage_Click);
             // 
             // tsmiImageWithStart
             // 
@@ -319,6 +322,7 @@ namespace animatedgifeditor
             this.tsmiImageWithStart.Name = "tsmiImageWithStart";
             this.tsmiImageWithStart.Size = new System.Drawing.Size(260, 22);
             this.tsmiImageWithStart.Text = "Кадр со знаком «старт»";
+            this.tsmiImageWithStart.Click += new System.EventHandler(this.tsmiImageWithStart_Click);
             // 
             // tsmiImageWithStop
             // 
@@ -326,24 +330,28 @@ namespace animatedgifeditor
             this.tsmiImageWithStop.Name = "tsmiImageWithStop";
             this.tsmiImageWithStop.Size = new System.Drawing.Size(260, 22);
             this.tsmiImageWithStop.Text = "Кадр со знаком «стоп»";
+            this.tsmiImageWithStop.Click += new System.EventHandler(this.tsmiImageWithStop_Click);
             // 
             // tsmiSelectedToFolder
             // 
             this.tsmiSelectedToFolder.Name = "tsmiSelectedToFolder";
             this.tsmiSelectedToFolder.Size = new System.Drawing.Size(260, 22);
             this.tsmiSelectedToFolder.Text = "Выделенные кадры в папку";
+            this.tsmiSelectedToFolder.Click += new System.EventHandler(this.tsmiSelectedToFolder_Click);
             // 
             // tsmiSelectedToNewGif
             // 
             this.tsmiSelectedToNewGif.Name = "tsmiSelectedToNewGif";
             this.tsmiSelectedToNewGif.Size = new System.Drawing.Size(260, 22);
             this.tsmiSelectedToNewGif.Text = "Выделенные кадры в новый GIF";
+            this.tsmiSelectedToNewGif.Click += new System.EventHandler(this.tsmiSelectedToNewGif_Click);
             // 
             // tsmiConvertToAvi
             // 
             this.tsmiConvertToAvi.Name = "tsmiConvertToAvi";
             this.tsmiConvertToAvi.Size = new System.Drawing.Size(260, 22);
             this.tsmiConvertToAvi.Text = "Преобразовать в AVI";
+            this.tsmiConvertToAvi.Click += new System.EventHandler(this.tsmiConvertToAvi_Click);
             // 
             // tsddbHtml
             // 
@@ -480,6 +488,7 @@ namespace animatedgifeditor
             this.tsmiAbout.Name = "tsmiAbout";
             this.tsmiAbout.Size = new System.Drawing.Size(260, 22);
             this.tsmiAbout.Text = "О программе";
+            this.tsmiAbout.Click += new System.EventHandler(this.tsmiAbout_Click);
             // 
             // splitContainer1
             // 
