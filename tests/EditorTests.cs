@@ -11,19 +11,36 @@ using System.Windows.Forms;
 using animatedgifeditor;
 using Xunit;
 
-// The editor keeps its settings in the user's application data folder and its frame files in the temp
-// folder; what the tests create there is removed afterwards.
+// The editor keeps its settings and recent files in the user's application data folder and its frame files in
+// the temp folder; the tests put back what was there.
 public class EditorFixture : IDisposable
 {
-    readonly bool _appDataExisted = Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Animated Gif Editor"));
-    readonly bool _tempExisted = Directory.Exists(Path.Combine(Path.GetTempPath(), "animatedgifeditor"));
+    static readonly string AppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Animated Gif Editor");
+    static readonly string Temp = Path.Combine(Path.GetTempPath(), "animatedgifeditor");
+    readonly bool _appDataExisted = Directory.Exists(AppData);
+    readonly bool _tempExisted = Directory.Exists(Temp);
+    readonly Dictionary<string, byte[]> _files = new Dictionary<string, byte[]>();
+
+    public EditorFixture()
+    {
+        foreach (string name in new[] { "Animated Gif Editor.config", "recent.txt" })
+            _files[name] = File.Exists(Path.Combine(AppData, name)) ? File.ReadAllBytes(Path.Combine(AppData, name)) : null;
+    }
 
     public void Dispose()
     {
         if (!_appDataExisted)
-            Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Animated Gif Editor"), true);
+            Directory.Delete(AppData, true);
+        else
+            foreach (KeyValuePair<string, byte[]> file in _files)
+            {
+                if (file.Value != null)
+                    File.WriteAllBytes(Path.Combine(AppData, file.Key), file.Value);
+                else
+                    File.Delete(Path.Combine(AppData, file.Key));
+            }
         if (!_tempExisted)
-            Directory.Delete(Path.Combine(Path.GetTempPath(), "animatedgifeditor"), true);
+            Directory.Delete(Temp, true);
     }
 }
 
@@ -36,14 +53,25 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
     public EditorTests()
     {
         Directory.CreateDirectory(_dir);
+        // Backups of saved GIFs go into the last used folder.
+        AppSettings.AnimatedGifLastUsedFolder = _dir;
     }
 
     public void Dispose()
     {
+        // The editors are closed as a user closes them (without unsaved changes), which stops their file watchers.
         foreach (Editor editor in _editors)
+        {
+            Set(editor, "_dirty", false);
+            editor.Close();
             editor.Dispose();
-        Application.DoEvents();
-        foreach (string file in Directory.GetFiles(_dir))
+        }
+        for (int i = 0; i < 20; i++)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        foreach (string file in Directory.GetFiles(_dir, "*", SearchOption.AllDirectories))
             File.SetAttributes(file, FileAttributes.Normal);
         Directory.Delete(_dir, true);
     }
@@ -153,9 +181,13 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         Editor editor = new Editor(gif);
         _editors.Add(editor);
-        editor.Show();
-        if (gif != null)
-            Pump(() => Frames(editor).Count > 0 && !Get<ToolStripProgressBar>(editor, "tspbProgress").Visible);
+        string message = Answer(DialogResult.OK, () =>
+        {
+            editor.Show();
+            if (gif != null)
+                Pump(() => Frames(editor).Count > 0 && !Get<ToolStripProgressBar>(editor, "tspbProgress").Visible);
+        });
+        Assert.Null(message);
         return editor;
     }
 
@@ -191,8 +223,12 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
 
     void Save(Editor editor, string file)
     {
-        Assert.True((bool)Call(editor, "SaveFileAs", file));
-        Pump(() => !Get<bool>(editor, "_dirty") && !Get<ToolStripProgressBar>(editor, "tspbProgress").Visible);
+        string message = Answer(DialogResult.OK, () =>
+        {
+            Assert.True((bool)Call(editor, "SaveFileAs", file));
+            Pump(() => !Get<bool>(editor, "_dirty") && !Get<ToolStripProgressBar>(editor, "tspbProgress").Visible);
+        });
+        Assert.Null(message);
     }
 
     [Fact]
@@ -300,17 +336,25 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
     {
         Editor editor = Start(MakeGif());
         ToolStripComboBox combo = Get<ToolStripComboBox>(editor, "tscboGifRepetitions");
-        combo.ComboBox.SelectedIndex = 0;
-        combo.ComboBox.SelectedIndex = -1;
 
+        // The user opens the options, types into the combo and closes the options again.
+        Call(editor, "tsddbOptions_DropDownOpening", null, EventArgs.Empty);
+        Call(editor, "tsddbOptions_DropDownOpened", null, EventArgs.Empty);
+        combo.ComboBox.SelectedIndex = -1;
         combo.Text = "много";
-        string message = Answer(DialogResult.OK, () => Call(editor, "Repetitions_Changed", null, EventArgs.Empty));
+        string message = Answer(DialogResult.OK, () => Call(editor, "tsddbOptions_DropDownClosed", null, EventArgs.Empty));
 
         Assert.Contains("введите целое число", message);
-        Assert.Equal("Зацикленно", combo.Text);
+        Assert.Equal("3", combo.Text);
+        Assert.False(Get<bool>(editor, "_dirty"));
+
+        Call(editor, "tsddbOptions_DropDownOpening", null, EventArgs.Empty);
+        Call(editor, "tsddbOptions_DropDownOpened", null, EventArgs.Empty);
+        combo.ComboBox.SelectedIndex = -1;
         combo.Text = "25";
-        Call(editor, "Repetitions_Changed", null, EventArgs.Empty);
+        Call(editor, "tsddbOptions_DropDownClosed", null, EventArgs.Empty);
         Assert.Equal(25, Get<int>(editor, "GifRepetitions"));
+        Assert.True(Get<bool>(editor, "_dirty"));
     }
 
     [Fact]
@@ -349,11 +393,9 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
         Assert.True(Get<bool>(editor, "_dirty"));
         string backup = Get<string>(editor, "_lastCopyOfFile");
         Assert.Equal(length, new FileInfo(backup).Length);
-        File.Delete(backup);
         File.SetAttributes(gif, FileAttributes.Normal);
         Call(editor, "tsbtnSave_Click", null, EventArgs.Empty);
         Pump(() => !Get<bool>(editor, "_dirty"));
-        File.Delete(Get<string>(editor, "_lastCopyOfFile"));
         Assert.Equal(new[] { 20, 20, 30, 40 }, Delays(Start(gif)));
     }
 
@@ -391,6 +433,7 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
                 g.FillRectangle(Brushes.White, 0, 0, 10, 30);
             half.Save(picture, ImageFormat.Png);
         }
+        Frames(editor)[0].DisposalMethod = gifengine.DisposalMethod.DoNotDispose;
         Select(editor, 0);
         List<SimplifiedGifFrame> images = new List<SimplifiedGifFrame>();
         object[] args = { picture, images };
