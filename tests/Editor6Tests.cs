@@ -11,10 +11,6 @@ using System.Windows.Forms;
 using animatedgifeditor;
 using Xunit;
 
-// The WinForms tests share Application.OpenForms and answer each other's modal dialogs, so no two
-// test classes may run at once.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 // Export menu, AVI, edit a frame, write a subtitle, About: through the real Editor and AboutForm.
 public class Editor6Tests : IDisposable
 {
