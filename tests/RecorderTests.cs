@@ -12,7 +12,7 @@ using Xunit;
 using Panel = animatedgifrecorder.Panel;
 
 // The recorder's jobs through its real forms on the Xvfb screen. The forms live on one UI thread;
-// a canvas form drawn over the recorded area is what gets recorded.
+// a canvas form beneath the frame is what gets recorded.
 [Collection("Xvfb screen")]
 public class RecorderTests : IDisposable
 {
@@ -137,17 +137,18 @@ public class RecorderTests : IDisposable
         return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == typeName && f.Visible);
     }
 
-    // A frame around the area with a white canvas over it (shown after the frame, so on top of it).
+    // A white canvas on the area with the frame around it (shown after the canvas, so the canvas is
+    // seen through the frame's hole).
     RecordArea Open(bool fromAnotherProgram, Rectangle area)
     {
         return On(() =>
         {
-            RecordArea recordArea = new RecordArea(fromAnotherProgram);
-            recordArea.Show();
-            recordArea.SetArea(Rectangle.Inflate(area, 2, 2));
             _canvas = new Canvas(area);
             _canvas.Show();
             _canvas.Bounds = area;
+            RecordArea recordArea = new RecordArea(fromAnotherProgram);
+            recordArea.Show();
+            recordArea.SetArea(Rectangle.Inflate(area, 2, 2));
             return recordArea;
         });
     }

@@ -38,6 +38,8 @@ namespace animatedgifrecorder
 		public Panel()
 		{
 			InitializeComponent();
+			// The layout is scaled by the font (under Mono it grows wider): the minimum follows it.
+			this.MinimumSize = this.Size;
 			foreach (Size size in _areaPresets)
 				this.cmbAreaPresets.Items.Add(size.Width + " x " + size.Height);
 			this.cmbAreaPresets.Items.Add("Весь экран");

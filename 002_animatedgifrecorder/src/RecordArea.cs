@@ -533,6 +533,8 @@ namespace animatedgifrecorder
 			rcRegion.Xor(rcData);
 			
 			this.Region = rcRegion;
+			if (Type.GetType("Mono.Runtime") != null)
+				NativeMethods.SetWindowShape(this.Handle, rcRegion.GetRegionScans(new System.Drawing.Drawing2D.Matrix()));
 			// Release
 			rcData.Dispose();
 			StopShot = false;
