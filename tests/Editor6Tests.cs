@@ -204,6 +204,17 @@ public class Editor6Tests : IDisposable
         Assert.Equal(100, dword(132));
         int last = avi.Length - 8 - 16 * 6 - 64 * 48 * 3;
         Assert.Equal(new byte[] { 255, 0, 0 }, avi.Skip(last).Take(3).ToArray());
+        // Each LIST's size takes in exactly its chunks (hdrl: avih, strl: strh strf; movi), up to the end of the file.
+        Action<int, int> chunks = null;
+        chunks = (start, end) =>
+        {
+            int offset = start;
+            for (; offset < end; offset += 8 + dword(offset + 4))
+                if (System.Text.Encoding.ASCII.GetString(avi, offset, 4) == "LIST")
+                    chunks(offset + 12, offset + 8 + dword(offset + 4));
+            Assert.Equal(end, offset);
+        };
+        chunks(12, avi.Length);
     }
 
     [Fact]

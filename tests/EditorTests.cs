@@ -279,6 +279,15 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
         Assert.Equal(1, List(editor).SelectedIndices[0]);
         Assert.Equal(Color.White.ToArgb(), Pixel(Get<PictureBox>(editor, "pictureBox1").Image, 5, 5).ToArgb());
         Assert.True(Get<bool>(editor, "_dirty"));
+
+        // Only an unreadable picture, the last frame selected: its message, and the frames stay.
+        string bad = Path.Combine(_dir, "bad.png");
+        File.WriteAllText(bad, "не картинка");
+        Select(editor, 4);
+        object[] badArgs = { bad, new List<SimplifiedGifFrame>() };
+        Assert.Contains("Неверное изображение", Answer(DialogResult.OK, () => Call(editor, "AddImagesFromFile", badArgs)));
+        Call(editor, "AddFrames", badArgs[1]);
+        Assert.Equal(new[] { 10, 10, 20, 30, 40 }, Delays(editor));
     }
 
     [Fact]
@@ -310,6 +319,38 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
         Assert.Equal(new[] { 30, 10, 20, 40 }, Delays(editor));
         using (Image image = (Image)Call(editor, "GetVisualImage", 0))
             Assert.Equal(Color.Blue.ToArgb(), Pixel(image, 5, 5).ToArgb());
+
+        // Added pictures are stored as differences; each adds a square to the one before it.
+        editor = Start(null);
+        Bitmap[] pictures = new Bitmap[4];
+        List<SimplifiedGifFrame> images = new List<SimplifiedGifFrame>();
+        for (int i = 0; i < 4; i++)
+        {
+            pictures[i] = i == 0 ? Solid(Color.White) : new Bitmap(pictures[i - 1]);
+            using (Graphics g = Graphics.FromImage(pictures[i]))
+                g.FillRectangle(new SolidBrush(Colours[i]), 2 + 10 * i, 10, 8, 8);
+            pictures[i].Save(Path.Combine(_dir, "p" + i + ".png"), ImageFormat.Png);
+            Call(editor, "AddImagesFromFile", Path.Combine(_dir, "p" + i + ".png"), images);
+        }
+        Call(editor, "AddFrames", images);
+        Select(editor, 2);
+        Call(editor, "MoveUp", null, EventArgs.Empty);
+        AssertFramesArePictures(editor, pictures, 0, 2, 1, 3);
+        Select(editor, 0, 1);
+        Call(editor, "MoveDown", null, EventArgs.Empty);
+        AssertFramesArePictures(editor, pictures, 1, 0, 2, 3);
+    }
+
+    // Each frame, as the editor shows it and as the saved GIF reopens, equals its picture.
+    void AssertFramesArePictures(Editor editor, Bitmap[] pictures, params int[] order)
+    {
+        string saved = Path.Combine(_dir, "moved" + string.Concat(order) + ".gif");
+        Save(editor, saved);
+        foreach (Editor shown in new[] { editor, Start(saved) })
+            for (int i = 0; i < order.Length; i++)
+                using (Bitmap image = (Bitmap)Call(shown, "GetVisualImage", i))
+                    Assert.Equal(0, Enumerable.Range(0, image.Width * image.Height).Count(p =>
+                        image.GetPixel(p % image.Width, p / image.Width).ToArgb() != pictures[order[i]].GetPixel(p % image.Width, p / image.Width).ToArgb()));
     }
 
     [Fact]

@@ -92,6 +92,7 @@ namespace animatedgifeditor
         /// </summary>
         private void AddFrames(List<SimplifiedGifFrame> images)
         {
+            if (images.Count == 0) return;
             Cursor.Current = Cursors.WaitCursor;
 
             int indexOfLastSelectedFrame = -1;
@@ -879,6 +880,7 @@ namespace animatedgifeditor
 
             //Чтобы перемещенное изображение в раннем кадре не было закрашено
             UseFullImageForFrame(oldIndex);
+            if (Math.Max(oldIndex, newIndex) + 1 < _frames.Count) UseFullImageForFrame(Math.Max(oldIndex, newIndex) + 1);
         }
 
         /// <summary>

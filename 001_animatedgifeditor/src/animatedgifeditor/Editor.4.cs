@@ -201,7 +201,7 @@ namespace animatedgifeditor
                 w.Write(size.Height);
                 w.Write(new byte[16]);                      // dwReserved
                 w.Write(Encoding.ASCII.GetBytes("LIST"));
-                w.Write(124);
+                w.Write(116);
                 w.Write(Encoding.ASCII.GetBytes("strlstrh"));
                 w.Write(56);
                 w.Write(Encoding.ASCII.GetBytes("vidsDIB "));
