@@ -117,7 +117,8 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
     }
 
     // Answers the next modal dialog (a message box) as a user would, and returns its text.
-    static string Answer(DialogResult answer, Action action)
+    // A save dialog gets the name saveAs and its Save button.
+    static string Answer(DialogResult answer, Action action, string saveAs = null)
     {
         string text = null;
         System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
@@ -126,7 +127,14 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
         {
             foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
             {
-                if (form.Modal)
+                ComboBox name = form.Controls.OfType<ComboBox>().FirstOrDefault(c => c.Text == "Новый.gif");
+                if (form.Modal && saveAs != null && name != null)
+                {
+                    name.Text = saveAs;
+                    // Clicked after this tick: the click's own prompts are answered by the next ticks.
+                    form.BeginInvoke((Action)form.Controls.OfType<Button>().First(b => b.Text == "Save").PerformClick);
+                }
+                else if (form.Modal)
                 {
                     // The message box draws its text itself: it is read from the form's string fields.
                     text = string.Join(" ", form.GetType().GetFields(All).Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(form)));
@@ -151,9 +159,9 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
 
     static readonly Color[] Colours = { Color.Red, Color.Lime, Color.Blue, Color.Yellow };
 
-    // A GIF of 4 full frames (red, green, blue, yellow) with delays 10..40, looping 3 times;
+    // A GIF of 4 full frames (red, green, blue, yellow) with delays 10..40 (step delay), looping 3 times;
     // frame 1 has the subtitle comment "Привет".
-    string MakeGif(string name = "test.gif")
+    string MakeGif(string name = "test.gif", int delay = 10)
     {
         string file = Path.Combine(_dir, name);
         using (FileStream stream = File.Create(file))
@@ -164,7 +172,7 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
             for (int i = 0; i < 4; i++)
             {
                 gifengine.GifFrame frame = new gifengine.GifFrame(Solid(Colours[i]));
-                frame.Delay = 10 * (i + 1);
+                frame.Delay = delay * (i + 1);
                 if (i == 1)
                     frame.Comment = "Субтитры:Привет";
                 encoder.AddFrame(frame);
@@ -246,6 +254,16 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
         Select(editor, 2);
         Assert.Equal(Color.Blue.ToArgb(), Pixel(Get<PictureBox>(editor, "pictureBox1").Image, 5, 5).ToArgb());
         Assert.Contains("test.gif", (string)Get<ToolStripSplitButton>(editor, "tssbOpen").DropDownItems[0].Tag);
+
+        // Frames of delay 0 are not shown: a GIF of only such frames opens, without a message, with no frames.
+        Editor zero = new Editor(MakeGif("zero.gif", 0));
+        _editors.Add(zero);
+        Assert.Null(Answer(DialogResult.OK, () =>
+        {
+            zero.Show();
+            Pump(() => Get<PictureBox>(zero, "pictureBox1").Image != null);
+        }));
+        Assert.Empty(Frames(zero));
     }
 
     [Fact]
@@ -288,6 +306,11 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
         Assert.Contains("Неверное изображение", Answer(DialogResult.OK, () => Call(editor, "AddImagesFromFile", badArgs)));
         Call(editor, "AddFrames", badArgs[1]);
         Assert.Equal(new[] { 10, 10, 20, 30, 40 }, Delays(editor));
+
+        // A picture loaded as a frame with nothing selected goes first.
+        Select(editor);
+        Call(editor, "LoadImageAsFrame", picture);
+        Assert.Equal(new[] { 10, 10, 10, 20, 30, 40 }, Delays(editor));
     }
 
     [Fact]
@@ -438,6 +461,16 @@ public class EditorTests : IClassFixture<EditorFixture>, IDisposable
         Call(editor, "tsbtnSave_Click", null, EventArgs.Empty);
         Pump(() => !Get<bool>(editor, "_dirty"));
         Assert.Equal(new[] { 20, 20, 30, 40 }, Delays(Start(gif)));
+
+        // A new GIF saved over a file another program holds open: the reason is shown, and Cancel stops a pending close.
+        Editor fresh = Start(null);
+        Call(fresh, "AddFrames", new List<SimplifiedGifFrame> { new SimplifiedGifFrame(Solid(Color.Red), 10) });
+        string locked = Path.Combine(_dir, "locked.gif");
+        DialogResult result = DialogResult.None;
+        using (new FileStream(locked, FileMode.Create, FileAccess.Write, FileShare.None))
+            message = Answer(DialogResult.OK, () => result = (DialogResult)Call(fresh, "SaveFile"), locked);
+        Assert.Contains("Ошибка при кодировании gif", message);
+        Assert.Equal(DialogResult.Cancel, result);
     }
 
     [Fact]

@@ -234,30 +234,32 @@ namespace HelpEditor
 		{
             try 
             {
-                RegistryKey regKey = Registry.CurrentUser.CreateSubKey(registryPath);
-                if (regKey != null)
+                using (RegistryKey regKey = Registry.CurrentUser.CreateSubKey(registryPath))
                 {
-                    int noItems = mruList.Count;
-                    int i;
-
-                    // Clears item0 to item(max-1) first, so values left over from a longer list
-                    // are not kept.
-                    for (i = 0; i < maxNumberOfFiles; i++)
+                    if (regKey != null)
                     {
-                        regKey.DeleteValue(regEntryName + i.ToString(), false);
-                    }
+                        int noItems = mruList.Count;
+                        int i;
 
-                    for (i = 0; i < noItems ; i++)
-                    {
-                        string entry = ((MruItem)mruList[i]).FullName;
-                        string s = "0";
-                        if (((MruItem)mruList[i]).Pinned)
+                        // Clears item0 to item(max-1) first, so values left over from a longer list
+                        // are not kept.
+                        for (i = 0; i < maxNumberOfFiles; i++)
                         {
-                            s = "1";
+                            regKey.DeleteValue(regEntryName + i.ToString(), false);
                         }
-                        entry = entry + "|" + s;
 
-                        regKey.SetValue(regEntryName + i.ToString(), entry);
+                        for (i = 0; i < noItems ; i++)
+                        {
+                            string entry = ((MruItem)mruList[i]).FullName;
+                            string s = "0";
+                            if (((MruItem)mruList[i]).Pinned)
+                            {
+                                s = "1";
+                            }
+                            entry = entry + "|" + s;
+
+                            regKey.SetValue(regEntryName + i.ToString(), entry);
+                        }
                     }
                 }
             }
@@ -289,34 +291,36 @@ namespace HelpEditor
             {
                 mruList.Clear();
 
-                RegistryKey regKey = Registry.CurrentUser.OpenSubKey(registryPath);
-
-                if (regKey != null)
+                using (RegistryKey regKey = Registry.CurrentUser.OpenSubKey(registryPath))
                 {
 
-                    for (int i = 0; i < maxNumberOfFiles; i++)
+                    if (regKey != null)
                     {
-                        string name = regEntryName + i.ToString();
-                        // A missing value reads as "", and the first empty one ends loading, so a
-                        // gap hides every later entry. A non-string value makes the cast throw;
-                        // the catch keeps the items read so far.
-                        object o = regKey.GetValue(name, "");
-                        string entry = (string)o;
-                        if (entry.Length == 0)
-                            break;
-                        string[] values = entry.Split('|');
-                        string fullName = values[0]; // file name
 
-                        bool pinned = false;
-                        // An entry without "|" loads unpinned, and only "1" counts as pinned.
-                        if (values.Length > 1) // Pinned or not
+                        for (int i = 0; i < maxNumberOfFiles; i++)
                         {
-                            pinned = (values[1] == "1");
+                            string name = regEntryName + i.ToString();
+                            // A missing value reads as "", and the first empty one ends loading, so a
+                            // gap hides every later entry. A non-string value makes the cast throw;
+                            // the catch keeps the items read so far.
+                            object o = regKey.GetValue(name, "");
+                            string entry = (string)o;
+                            if (entry.Length == 0)
+                                break;
+                            string[] values = entry.Split('|');
+                            string fullName = values[0]; // file name
+
+                            bool pinned = false;
+                            // An entry without "|" loads unpinned, and only "1" counts as pinned.
+                            if (values.Length > 1) // Pinned or not
+                            {
+                                pinned = (values[1] == "1");
+                            }
+
+                            MruItem item = new MruItem(fullName, pinned);
+
+                            mruList.Add(item);
                         }
-
-                        MruItem item = new MruItem(fullName, pinned);
-
-                        mruList.Add(item);
                     }
                 }
             }

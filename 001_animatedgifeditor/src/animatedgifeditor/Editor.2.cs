@@ -82,6 +82,7 @@ namespace animatedgifeditor
                 // A single image gets a delay of 10 hundredths, i.e. 0.1 s.
                 images.Add(new SimplifiedGifFrame(img.CreateNonIndexedImage(), 10));
             }
+            img.Dispose();
         }
 
         /// <summary>
@@ -171,8 +172,8 @@ namespace animatedgifeditor
             {
                 // The full image is rendered before the file is overwritten, because rendering
                 // reads the frame's current file. Any failure leaves the old file in place.
-                var imageVisual = GetVisualImageWithoutSubtitle(frameIndex);
-                imageVisual.Save(frame.ImageInfo.ImageFile);
+                using (var imageVisual = GetVisualImageWithoutSubtitle(frameIndex))
+                    imageVisual.Save(frame.ImageInfo.ImageFile);
             }
             catch { }
         }
@@ -215,6 +216,7 @@ namespace animatedgifeditor
             {
                 images.Add(img.CreateNonIndexedImage());
             }
+            img.Dispose();
 
             if (lstImages.SelectedItems.Count > 0)
             {
@@ -223,9 +225,9 @@ namespace animatedgifeditor
 
             foreach (Image image in images)
             {
-                // This reads _frames[indexOfLastSelectedFrame] for the transparent colour, so it
-                // needs a selection. With nothing selected the index is -1.
-                LoadImageAsFrame(image, indexOfLastSelectedFrame, DisposalMethod.Replace, _frames[indexOfLastSelectedFrame].TransparentColour, 10);
+                // The transparent colour is taken from the last selected frame; with nothing
+                // selected (index -1) the frame gets none.
+                LoadImageAsFrame(image, indexOfLastSelectedFrame, DisposalMethod.Replace, (indexOfLastSelectedFrame == -1) ? Color.Empty : _frames[indexOfLastSelectedFrame].TransparentColour, 10);
             }
 
             RefreshListOfFrames();
@@ -591,7 +593,10 @@ namespace animatedgifeditor
                             }
                         }
 
-                        SaveFile(filename);
+                        if (SaveFile(filename) == false)
+                        {
+                            result = DialogResult.Cancel;
+                        }
                     }
                 }
             }
@@ -631,8 +636,9 @@ namespace animatedgifeditor
             {
                 EncodeGif(filename, _frames);
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show("Ошибка при кодировании gif:\r\n" + ex.Message, AppSettings.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
 
@@ -752,7 +758,7 @@ namespace animatedgifeditor
 
                 // The backup name gets a minute-resolution timestamp. A second save in the same
                 // minute keeps the first backup, because an existing copy is not overwritten.
-                reply = Path.Combine(backupDirectory, Path.GetFileName(fileName) + "." + DateTime.Now.ToString("yyMMddhhmm"));
+                reply = Path.Combine(backupDirectory, Path.GetFileName(fileName) + "." + DateTime.Now.ToString("yyMMddHHmm"));
 
                 if (!File.Exists(reply))
                 {
@@ -827,6 +833,7 @@ namespace animatedgifeditor
             var imageVisual = GetVisualImageWithoutSubtitle(oldIndex);
             _images.RemoveAt(oldIndex);
             imageVisual.Save(imageInfo.ImageFile);
+            imageVisual.Dispose();
             _images.Insert(newIndex, imageInfo);
 
             //Сдвигаем сами кадры

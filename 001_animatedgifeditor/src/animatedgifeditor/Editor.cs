@@ -648,6 +648,7 @@ namespace animatedgifeditor
             if (!_animatedImage.RawFormat.Equals(ImageFormat.Gif) || !ImageAnimator.CanAnimate(_animatedImage))
             {
                 MessageBox.Show("Файл " + gifFullname + " не допустимый GIF.", AppSettings.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                _animatedImage.Dispose();
                 _animatedImage = null;
                 Cursor.Current = Cursors.Default;
                 return;
@@ -701,9 +702,8 @@ namespace animatedgifeditor
             while (BitConverter.ToInt32(delays, 4 * modifiedFrameIndex) == 0)
             {
                 modifiedFrameIndex++;
-                // The bound compares a frame index against the byte length of the array, not
-                // against the frame count.
-                if (modifiedFrameIndex >= delays.Length)
+                // When every frame has delay 0, the last frame is the first visual image.
+                if (modifiedFrameIndex >= frameCount - 1)
                     break;
             }
 

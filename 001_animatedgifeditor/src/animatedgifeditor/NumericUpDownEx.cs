@@ -17,9 +17,11 @@ namespace animatedgifeditor
             get
             {
                 decimal result = 0;
-                // The child at index 1 is cast to TextBox and parsed with the current culture.
-                // Text carrying the unit, such as "12 px", fails to parse, so Value is returned.
+                // The child at index 1 is cast to TextBox and parsed with the current culture,
+                // without the unit, so "12 px" gives 12. Text that fails to parse returns Value.
                 string text = ((TextBox)Controls[1]).Text;
+                if (!string.IsNullOrEmpty(Unit))
+                    text = text.Replace(Unit, string.Empty);
                 if (!Decimal.TryParse(text, out result))
                 {
                     result = Value;

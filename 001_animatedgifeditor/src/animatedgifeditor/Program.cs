@@ -427,6 +427,7 @@ namespace Loader
                 System.Collections.Hashtable loaded = new System.Collections.Hashtable();
                 while (res_en.MoveNext())
                     loaded.Add(res_en.Key, res_en.Value);
+                rsSet.Close();
 
                 // An empty resource set means there is nothing to apply. The finally block still
                 // resumes the root layout.

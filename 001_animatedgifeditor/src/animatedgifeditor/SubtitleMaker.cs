@@ -118,8 +118,8 @@ namespace animatedgifeditor
 			// other's text, width and result.
 			try {
 				runBrowserThread();
-				// Pumps this thread's messages until the browser thread sets _done; an exception
-				// on that thread never sets it, and this loop never ends.
+				// Pumps this thread's messages until the browser thread sets _done, which it does
+				// also when rendering fails (then _bmp is null).
 				while(!_done)
 					Application.DoEvents();
 			} catch (Exception) {
@@ -141,6 +141,7 @@ namespace animatedgifeditor
 			}
 			Font f = new Font("Arial", 10f);
 			Bitmap txtBitmap = animatedgifrecorder.BitmapOperations.BitmapFromText(subtitleText, f, fg, bg);
+			f.Dispose();
 			finalImage = new Bitmap(width, height);
 			using (Graphics g = Graphics.FromImage(finalImage))
 			{
@@ -179,24 +180,31 @@ namespace animatedgifeditor
 		private static void browser_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e) 
 		{
 			WebBrowser br = sender as WebBrowser;
-			if (br.Document != null)
+			try
 			{
-				br.Document.OpenNew(true);
-				br.Document.Write(string.Format(_htmlContent, _cssFile, WebUtility.HtmlEncode(_subtitleText)));
+				if (br.Document != null)
+				{
+					br.Document.OpenNew(true);
+					br.Document.Write(string.Format(_htmlContent, _cssFile, WebUtility.HtmlEncode(_subtitleText)));
+				}
+				else
+					br.DocumentText = _htmlContent;
+				// A width of zero or less means the width is taken from the rendered page.
+				if (_width <= 0)
+				{
+					var docRect = br.Document.Body.ScrollRectangle;
+					_width = docRect.Width;
+				}
+				int docHeight = br.Document.Body.ScrollRectangle.Height;
+				br.Width = _width;
+				br.Height = docHeight;
+				_bmp = new Bitmap(_width, docHeight);
+				br.DrawToBitmap(_bmp, new Rectangle(0, 0, _width, docHeight) );
 			}
-			else
-				br.DocumentText = _htmlContent;
-			// A width of zero or less means the width is taken from the rendered page.
-			if (_width <= 0)
+			catch (Exception)
 			{
-				var docRect = br.Document.Body.ScrollRectangle;
-				_width = docRect.Width;
+				_bmp = null;
 			}
-			int docHeight = br.Document.Body.ScrollRectangle.Height;
-			br.Width = _width;
-			br.Height = docHeight;
-			_bmp = new Bitmap(_width, docHeight);
-			br.DrawToBitmap(_bmp, new Rectangle(0, 0, _width, docHeight) );
 			br.Dispose();
 			_done = true;
 			// Ends the message loop started in runBrowserThread so the thread can finish.
