@@ -311,6 +311,34 @@ public class RecorderTests : IDisposable
         return left;
     }
 
+    // Encoding behind preparation, as on a busy machine: the locks the recorder's threads take hold
+    // preparation back until recording ends, then encoding until preparation ends with frames waiting.
+    [Fact]
+    public void EncodingBehindPreparationKeepsEveryFrame()
+    {
+        Func<string, object> field = name => typeof(GifRecorder).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        RecordArea recordArea = Open(true, new Rectangle(300, 300, 120, 60));
+        On(() => ((NumericUpDown)Find(PanelOf(recordArea), c => c is NumericUpDown)).Value = 5);
+        string gif = Path.Combine(_dir, "behind.gif");
+        Thread.Sleep(300);
+        Click(recordArea, "Запись");
+        object quantized = field("_quantizedBitmaps"), iterations = field("_bitmapIterations");
+        Monitor.Enter(quantized);
+        for (int step = 1; step <= 3; step++)
+            MoveSquare(step);
+        Thread.Sleep(400);
+        Click(recordArea, "Стоп");
+        WaitFor(() => (bool)field("_isBitmapsSaved"), "the screenshots saved");
+        Monitor.Enter(iterations);
+        Monitor.Exit(quantized);
+        WaitFor(() => (bool)field("_isBitmapsPrepared"), "the frames prepared");
+        Monitor.Exit(iterations);
+        AnswerSaveDialog(gif);
+        WaitFor(() => File.Exists(gif), "the GIF");
+        Bitmap[] frames = Coalesce(gif);
+        Assert.Equal(new[] { 10, 35, 60, 85 }, frames.Take(frames.Length - 1).Select(SquareLeft).ToArray());
+    }
+
     [Fact]
     public void StaticAreaGivesOneFrameLastingTheRecording()
     {

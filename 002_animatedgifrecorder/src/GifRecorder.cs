@@ -513,7 +513,7 @@ namespace animatedgifrecorder
                             colors = 16;
                             break;
                         case Quality.c8:
-                            colors = 9;
+                            colors = 8;
                             break;
                     }
                     _colors = colors;
@@ -632,6 +632,10 @@ namespace animatedgifrecorder
                         //Create non-indexed image from the current bitmap
                         if (currHasTransparent)
                         {
+                            if (bitmapCurrent != null)
+                            {
+                                bitmapCurrent.Dispose();
+                            }
                             bitmapCurrent = null;
                         }
                         if (currentQuantizedBitmapIndex == 0 && !currHasTransparent)
@@ -670,6 +674,10 @@ namespace animatedgifrecorder
 
                                 //Replace bitmapCurrent to non indexed bitmap
                                 bitmapCurrent = new Bitmap(bitmapPrevious);
+                            }
+                            else
+                            {
+                                bitmapDiffQuantized.Dispose();
                             }
                             bitmapPrevious.Dispose();
                         }
@@ -748,7 +756,7 @@ namespace animatedgifrecorder
                             previousFrameLast++;
                             frame = _frames[previousFrameLast];
                         }
-                        if (previousFrameLast + 1 < count && _isBitmapsPrepared)
+                        else if (previousFrameLast + 1 < count && _isBitmapsPrepared)
                         {
                             previousFrameLast++;
                             frame = _frames[previousFrameLast];
