@@ -11,7 +11,7 @@ using animatedgifrecorder;
 using Xunit;
 using Panel = animatedgifrecorder.Panel;
 
-// The recorder's jobs through its real forms on the Xvfb screen. The forms live on one UI thread;
+// The recorder at work through its real forms on the Xvfb screen. The forms live on one UI thread;
 // a canvas form beneath the frame is what gets recorded.
 [Collection("Xvfb screen")]
 public class RecorderTests : IDisposable

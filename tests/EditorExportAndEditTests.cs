@@ -12,14 +12,14 @@ using animatedgifeditor;
 using Xunit;
 
 // Export menu, AVI, edit a frame, write a subtitle, About: through the real Editor and AboutForm.
-public class Editor6Tests : IDisposable
+public class EditorExportAndEditTests : IDisposable
 {
     const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
     static readonly Color[] Colours = { Color.Red, Color.Lime, Color.Blue };
-    readonly string _dir = Path.Combine(Path.GetTempPath(), "editor6tests-" + Guid.NewGuid().ToString("N"));
+    readonly string _dir = Path.Combine(Path.GetTempPath(), "editorexportandedittests-" + Guid.NewGuid().ToString("N"));
     Editor _editor;
 
-    public Editor6Tests()
+    public EditorExportAndEditTests()
     {
         Directory.CreateDirectory(_dir);
         if (!(SynchronizationContext.Current is WindowsFormsSynchronizationContext))
