@@ -996,7 +996,7 @@ namespace animatedgifrecorder
 
         #endregion
 
-        #region Quantazation functions
+        #region Quantization functions
 
         static List<string> _fileStack = new List<string>();
         static Stream _outputStream = null;

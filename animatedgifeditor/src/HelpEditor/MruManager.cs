@@ -150,8 +150,8 @@ namespace HelpEditor
 			}
 			if(mruList.Count < maxNumberOfFiles)
 			{
-				MruItem mruITem = new MruItem(file, false);
-				mruList.Insert(0, mruITem);
+				MruItem mruItem = new MruItem(file, false);
+				mruList.Insert(0, mruItem);
 			}
 		}
 
@@ -171,8 +171,8 @@ namespace HelpEditor
             }
             if (mruList.Count < maxNumberOfFiles)
             {
-                MruItem mruITem = new MruItem(file, pinned);
-                mruList.Insert(0, mruITem);
+                MruItem mruItem = new MruItem(file, pinned);
+                mruList.Insert(0, mruItem);
             }
         }
 

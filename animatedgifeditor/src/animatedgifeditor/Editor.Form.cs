@@ -24,7 +24,7 @@ namespace animatedgifeditor
         private static List<ImageInfo> _images = new List<ImageInfo>();
         private bool _frameChanging = false;
         private bool _dirty = false;
-        private bool _saveVisulImagesOnDemand = false;
+        private bool _saveVisualImagesOnDemand = false;
         private bool _displayDifference = false;
         private bool _isDisposalMethodManaged = true;
         private bool _isFileOpenOperation = false;
@@ -478,7 +478,7 @@ namespace animatedgifeditor
             }
         }
 
-        private bool HasSusbtitles(List<Frame> frames)
+        private bool HasSubtitles(List<Frame> frames)
         {
             return frames.Any(frame => !string.IsNullOrEmpty(frame.Subtitle));
         }

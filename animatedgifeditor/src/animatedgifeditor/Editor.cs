@@ -368,7 +368,7 @@ namespace animatedgifeditor
         
         void tsmiExportSubtitles_Click(object sender, System.EventArgs e)
         {
-            if (!this.HasSusbtitles(_frames))
+            if (!this.HasSubtitles(_frames))
             {
                 MessageBox.Show("Текущий GIF не содержит субтитров.", AppSettings.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -654,7 +654,7 @@ namespace animatedgifeditor
                 return;
             }
 
-            if (_saveVisulImagesOnDemand)
+            if (_saveVisualImagesOnDemand)
             {
                 if (_animatedImageClone != null)
                     _animatedImageClone.Dispose();
@@ -723,7 +723,7 @@ namespace animatedgifeditor
                 {
                     // In on-demand mode no bitmap is rendered here, so CreateImageInfo receives
                     // null for every frame after the first.
-                    if(!_saveVisulImagesOnDemand)
+                    if(!_saveVisualImagesOnDemand)
                     {
                         _animatedImage.SelectActiveFrame(frameDimension, modifiedFrameIndex);
                         nonIndexedImage = animatedgifrecorder.BitmapOperations.CreateNonIndexedImage(_animatedImage);
