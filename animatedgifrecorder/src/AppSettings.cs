@@ -119,7 +119,7 @@ namespace animatedgifrecorder
 		/// </summary>
 		public static string GetSpecialFolder(NativeMethods.SpecialFolderCSIDL csidl)
 		{
-			return Environment.GetFolderPath((Environment.SpecialFolder)(int)csidl);
+			return Environment.GetFolderPath((Environment.SpecialFolder)csidl);
 		}
 
 		/// <summary>
@@ -156,7 +156,7 @@ namespace animatedgifrecorder
 			try
 			{
 				Configuration config = Config();
-				string value = Convert.ToString(config.AppSettings.Settings[key].Value);
+				string value = config.AppSettings.Settings[key].Value;
 				return value ?? DefaultValue;
 			}
 			catch

@@ -234,7 +234,7 @@ namespace animatedgifrecorder
         {
             _isBitmapsCreated = false;
 
-            decimal timePerBitmap = (new decimal(1000) / FPS);
+            decimal timePerBitmap = 1000m / FPS;
             Rectangle frame = Frame;
             
             BackgroundWorker backgroundWorker = new BackgroundWorker();
@@ -364,8 +364,8 @@ namespace animatedgifrecorder
                 int frameCounter = 0;
                 string tempFolder = Program.TempFolder;
                 Bitmap bitmapPrevious = null;
-                int secondsRest = 0;
-                decimal secondsPerFrame = (new decimal(1000) / FPS);
+                int msRest = 0;
+                decimal msPerFrame = 1000m / FPS;
                 while (true)
                 {
                     if (_isCancelled)
@@ -415,12 +415,12 @@ namespace animatedgifrecorder
 
                             #region Count iteration for the bitmap
                             
-                            int iteration = (int)(bitmapInterval / secondsPerFrame);
-                            secondsRest += (int)bitmapInterval % (int)secondsPerFrame;
-                            if (secondsRest > secondsPerFrame)
+                            int iteration = (int)(bitmapInterval / msPerFrame);
+                            msRest += (int)bitmapInterval % (int)msPerFrame;
+                            if (msRest > msPerFrame)
                             {
                                 iteration++;
-                                secondsRest = 0;
+                                msRest = 0;
                             }
 
                             #endregion
@@ -449,7 +449,7 @@ namespace animatedgifrecorder
                         bitmapPrevious = bitmapNext;
                         frameCounter++;
                     }
-                    Thread.Sleep((int)secondsPerFrame / 10);
+                    Thread.Sleep((int)msPerFrame / 10);
                 }
                 if (bitmapPrevious != null)
                 {
@@ -489,7 +489,7 @@ namespace animatedgifrecorder
                 //Monitor variables
                 Bitmap bitmapSource = null;
                 Bitmap bitmapQuantized = null;
-                int savedScreenshotLastCount = -1;
+                int currentSavedScreenshotIndex = -1;
                 int count = 0;
 
                 //Quantize options
@@ -540,14 +540,14 @@ namespace animatedgifrecorder
                     lock (_fileStack)
                     {
                         count = _fileStack.Count;
-                        if (savedScreenshotLastCount + 1 < count)
+                        if (currentSavedScreenshotIndex + 1 < count)
                         {
-                            savedScreenshotLastCount++;
-                            savedScreenshotPath = _fileStack[savedScreenshotLastCount];
+                            currentSavedScreenshotIndex++;
+                            savedScreenshotPath = _fileStack[currentSavedScreenshotIndex];
                         }
                     }
                     if (savedScreenshotPath == null &&
-                        savedScreenshotLastCount + 1 == count &&
+                        currentSavedScreenshotIndex + 1 == count &&
                         count > 0 &&
                         _isBitmapsSaved)
                     {
@@ -729,7 +729,7 @@ namespace animatedgifrecorder
             {
                 int previousFrameLast = -1;
                 int count = 0;
-                decimal msPerFrame = (new decimal(1000) / FPS);
+                decimal msPerFrame = 1000m / FPS;
                 _animatedGifEncoder = new AnimatedGifEncoder();
                 _animatedGifEncoder.RepeatCount = 0;
                 _animatedGifEncoder.ColourTableStrategy = ColourTableStrategy.Global;
@@ -787,10 +787,10 @@ namespace animatedgifrecorder
                             frame.TransparentColour = Color.Empty;
                         frame.DisposalMethod = DisposalMethod.DoNotDispose;
                         
-                        int msPerIteration = (int)(new decimal(100) / FPS);
+                        int delayPerIteration = (int)(100m / FPS);
                         lock(_bitmapIterations)
                         {
-                            frame.Delay = msPerIteration * _bitmapIterations[previousFrameLast];
+                            frame.Delay = delayPerIteration * _bitmapIterations[previousFrameLast];
                         }
                         _animatedGifEncoder.AddFrame(frame);
                         lock (_frames)

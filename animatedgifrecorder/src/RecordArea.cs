@@ -227,9 +227,8 @@ namespace animatedgifrecorder
 			if (e.Button == MouseButtons.Left)
 			{
 			
-				Point ptPos = new Point();
 				Rectangle rcNewBorder = new Rectangle();
-				ptPos = Cursor.Position;
+				Point ptPos = Cursor.Position;
 				switch(_resizeType)
 				{
 					case WindowResizeType.ResizeN:
@@ -320,7 +319,6 @@ namespace animatedgifrecorder
 
 			// Topmost and the border region are reapplied on every tick, before any early return.
 			SetRectangle();
-			Point ptPos = new Point();
 
 			// Once the cursor is on an edge, the next 4 ticks skip hit-testing. At 10 ms that is
 			// about 40 ms, which keeps the resize type steady while a drag starts.
@@ -331,7 +329,7 @@ namespace animatedgifrecorder
 			}
 			_delayCount = 0;
 			
-			ptPos = Cursor.Position;
+			Point ptPos = Cursor.Position;
 			
 			// Corner zones (±3 px) are tested before edge zones (±2 px), so a point near a corner
 			// resizes both sides. Changing the order breaks corner resizing.
@@ -520,16 +518,14 @@ namespace animatedgifrecorder
 			// StopShot stays raised while the window shape is being changed.
 			StopShot = true;
 			NativeMethods.SetTopmost(this.Handle);
-			Region rcRegion = null;
-			Region rcData = null;
 			
 			this.BackColor = Color.Red;
 			
 			//Создание региона с указанной формой окна
-			rcRegion = new Region(new Rectangle(0, 0, this.Width, this.Height));
+			Region rcRegion = new Region(new Rectangle(0, 0, this.Width, this.Height));
 			// The region is the outer rectangle XOR an inner one inset by 2 px, so only a 2 px red
 			// border is drawn. A 528x304 window keeps a 524x300 hole at (2,2).
-			rcData = new Region(new Rectangle(2, 2, this.Width - 4, this.Height - 4));
+			Region rcData = new Region(new Rectangle(2, 2, this.Width - 4, this.Height - 4));
 			rcRegion.Xor(rcData);
 			
 			this.Region = rcRegion;
@@ -561,8 +557,7 @@ namespace animatedgifrecorder
 		{
 			// Bounds shrunk by the 2 px border on every side. For example, (100,50,528,304) gives
 			// (102,52,524,300).
-			Rectangle rc = this.Bounds;
-			return new Rectangle(rc.Left + 2, this.Bounds.Top + 2 , this.Bounds.Width - 4, this.Bounds.Height - 4);
+			return new Rectangle(this.Bounds.Left + 2, this.Bounds.Top + 2 , this.Bounds.Width - 4, this.Bounds.Height - 4);
 		}
 
 		private string HelpGeneratorFolder()
@@ -618,10 +613,9 @@ namespace animatedgifrecorder
 
 		public void SetArea(Size size)
 		{
-			Rectangle rc = this.Bounds;
 			// The requested size is the recorded size, so 4 px of border are added. The top-left
 			// corner stays in place.
-			Rectangle rcNewBorder = new Rectangle(rc.Left, this.Bounds.Top, size.Width+4, size.Height+4);
+			Rectangle rcNewBorder = new Rectangle(this.Bounds.Left, this.Bounds.Top, size.Width+4, size.Height+4);
 			if (!rcNewBorder.IsEmpty)
 				DrawRectangle(rcNewBorder);
 		}
@@ -632,9 +626,8 @@ namespace animatedgifrecorder
 		}
 		public void MoveArea(int x, int y)
 		{
-			Rectangle rc = this.Bounds;
 			// Positive x and y move the frame left and up. The size is kept.
-			Rectangle rcNewBorder = new Rectangle(rc.Left - x, this.Bounds.Top - y, this.Bounds.Width, this.Bounds.Height);
+			Rectangle rcNewBorder = new Rectangle(this.Bounds.Left - x, this.Bounds.Top - y, this.Bounds.Width, this.Bounds.Height);
 			if (!rcNewBorder.IsEmpty)
 				DrawRectangle(rcNewBorder);
 
