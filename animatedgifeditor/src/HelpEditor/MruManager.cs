@@ -303,8 +303,7 @@ namespace HelpEditor
                             // A missing value reads as "", and the first empty one ends loading, so a
                             // gap hides every later entry. A non-string value makes the cast throw;
                             // the catch keeps the items read so far.
-                            object o = regKey.GetValue(name, "");
-                            string entry = (string)o;
+                            string entry = (string)regKey.GetValue(name, "");
                             if (entry.Length == 0)
                                 break;
                             string[] values = entry.Split('|');

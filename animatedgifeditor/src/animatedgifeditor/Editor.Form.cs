@@ -345,7 +345,7 @@ namespace animatedgifeditor
                     foreach (ListViewItem item in lstImages.SelectedItems)
                     {
                         _frames[item.Index].Delay = delay;
-                        decimal seconds = (decimal)delay / new decimal(100);
+                        decimal seconds = delay / 100m;
                         item.SubItems[2].Text = (seconds == decimal.Round(seconds, 1)) ? seconds.ToString("n1") : seconds.ToString();
                     }
                     CalculateCumulativeTime();

@@ -63,7 +63,7 @@ namespace animatedgifeditor
                 // Property 0x5100 is the GIF frame-delay tag: one 4-byte integer per frame, in
                 // hundredths of a second. Frame i's delay is read at byte offset 4*i, e.g. frame 3
                 // at bytes 12..15.
-                var times = img.GetPropertyItem(0x5100).Value;
+                var times = img.GetPropertyItem(Helper.PropertyTagFrameDelay).Value;
                 for (int i = 0; i < frameCount; i++)
                 {
                     img.SelectActiveFrame(fd, i);
@@ -123,21 +123,21 @@ namespace animatedgifeditor
                 {
                     if (index == 0)
                     {
-                        LoadImageAsFrame((Image)new Bitmap(img.Image), indexOfLastSelectedFrame + index, DisposalMethod.DoNotDispose, tColor, img.Delay);
+                        LoadImageAsFrame(new Bitmap(img.Image), indexOfLastSelectedFrame + index, DisposalMethod.DoNotDispose, tColor, img.Delay);
                     }
                     else
                     {
                         // The difference is taken against images[index - 1] even when that image
                         // was skipped for zero delay.
-                        var frame1 = new Bitmap(images[index - 1].Image);
-                        var frame2 = new Bitmap(img.Image);
-                        var imageForFrame = frame1.Subtract(frame2, tColor);
+                        var previousImage = new Bitmap(images[index - 1].Image);
+                        var currentImage = new Bitmap(img.Image);
+                        var imageForFrame = previousImage.Subtract(currentImage, tColor);
 
                         // The difference image goes into the frame file, while the full image is
                         // kept as the visual image for display.
                         LoadImageAsFrame(imageForFrame, new Bitmap(img.Image), indexOfLastSelectedFrame + index, DisposalMethod.DoNotDispose, tColor, img.Delay);
-                        frame1.Dispose();
-                        frame2.Dispose();
+                        previousImage.Dispose();
+                        currentImage.Dispose();
                         imageForFrame.Dispose();
                     }
                 }
@@ -247,7 +247,7 @@ namespace animatedgifeditor
         /// <param name="indexOfLastSelectedFrame"></param>
         /// <param name="disposalMethod"></param>
         /// <param name="transparentColor"></param>
-        /// <param name="delay">in ms</param>
+        /// <param name="delay">in hundredths of a second</param>
         private void LoadImageAsFrame(Image imageForFrame, Image imageVisual, int indexOfLastSelectedFrame, DisposalMethod disposalMethod, Color transparentColor, int delay)
         {
             // New frames larger than the first frame are scaled down to its size. Smaller ones are
@@ -260,8 +260,7 @@ namespace animatedgifeditor
                     // render call fills it in, and the result is thrown away.
                     if (_images[0].ImageSize == Size.Empty)
                     {
-                        var img = GetVisualImage(0);
-                        img.Dispose();
+                        GetVisualImage(0).Dispose();
                     }
 
                     if ((imageForFrame.Width > _images[0].ImageSize.Width) || (imageForFrame.Height > _images[0].ImageSize.Height))
@@ -345,10 +344,10 @@ namespace animatedgifeditor
             {
                 if (_frames[indexOfLastSelectedFrame].DisposalMethod == DisposalMethod.DoNotDispose)
                 {
-                    var imgPreviewVisual = GetVisualImageWithoutSubtitle(indexOfLastSelectedFrame);
-                    var img = imgPreviewVisual.Subtract((Bitmap)imageForFrame, transparentColor);
+                    var imgPreviousVisual = GetVisualImageWithoutSubtitle(indexOfLastSelectedFrame);
+                    var img = imgPreviousVisual.Subtract((Bitmap)imageForFrame, transparentColor);
                     imageForFrame.Dispose();
-                    imgPreviewVisual.Dispose();
+                    imgPreviousVisual.Dispose();
                     imageForFrame = img;
                 }
             }
@@ -379,7 +378,7 @@ namespace animatedgifeditor
         /// </summary>
         private void CalculateCumulativeTime()
         {
-            decimal cumulativeTime = new Decimal(0.0);
+            decimal cumulativeTime = 0m;
 
             foreach (ListViewItem item in lstImages.Items)
             {
@@ -395,7 +394,7 @@ namespace animatedgifeditor
                 }
 
                 // Delay is in hundredths of a second, so a delay of 15 adds 0.15 s.
-                cumulativeTime += (decimal)_frames[item.Index].Delay / new decimal(100);
+                cumulativeTime += _frames[item.Index].Delay / 100m;
             }
 
             _duration = cumulativeTime;
@@ -406,7 +405,7 @@ namespace animatedgifeditor
         /// </summary>
         private decimal CalculateCumulativeTime(int frameIndex)
         {
-            decimal cumulativeTime = new Decimal(0.0);
+            decimal cumulativeTime = 0m;
 
             foreach (ListViewItem item in lstImages.Items)
             {
@@ -415,7 +414,7 @@ namespace animatedgifeditor
                     break;
                 }
 
-                cumulativeTime += (decimal)_frames[item.Index].Delay / new decimal(100);
+                cumulativeTime += _frames[item.Index].Delay / 100m;
             }
 
             return cumulativeTime;
@@ -440,7 +439,7 @@ namespace animatedgifeditor
             lstImages.Columns.Add("Диспозиция", 8, HorizontalAlignment.Left);
             lstImages.Columns.Add("Субтитры", -2, HorizontalAlignment.Left);
 
-            decimal cumulativeTime = new Decimal(0.0);
+            decimal cumulativeTime = 0m;
 
             foreach (Frame frame in _frames)
             {
@@ -459,13 +458,13 @@ namespace animatedgifeditor
                         li[1] = cumulativeTime.ToString();
                     }
 
-                    if ((decimal)frame.Delay / new decimal(100) == decimal.Round((decimal)frame.Delay / new decimal(100), 1))
+                    if (frame.Delay / 100m == decimal.Round(frame.Delay / 100m, 1))
                     {
-                        li[2] = ((decimal)frame.Delay / new decimal(100)).ToString("n1");
+                        li[2] = (frame.Delay / 100m).ToString("n1");
                     }
                     else
                     {
-                        li[2] = ((decimal)frame.Delay / new decimal(100)).ToString();
+                        li[2] = (frame.Delay / 100m).ToString();
                     }
 
                     li[3] = AcronymForDisposalMethod(frame.DisposalMethod);
@@ -474,7 +473,7 @@ namespace animatedgifeditor
                     ListViewItem lvi = new ListViewItem(li);
                     lstImages.Items.Add(lvi);
 
-                    cumulativeTime += (decimal)frame.Delay / new decimal(100);
+                    cumulativeTime += frame.Delay / 100m;
                 }
             }
 
@@ -521,7 +520,7 @@ namespace animatedgifeditor
         {
             foreach (GifFrame frame in _frames)
             {
-                ((GifComponent)frame).Dispose();
+                frame.Dispose();
             }
 
             _frames.Clear();
@@ -532,9 +531,9 @@ namespace animatedgifeditor
         /// </summary>
         private DialogResult SaveChangesDialog()
         {
-            string reply = Path.GetFileName(_filename);
+            string fileName = Path.GetFileName(_filename);
 
-            DialogResult result = MessageBox.Show("Хотите сохранить изменения в '" + reply + "'?", AppSettings.AppTitle, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
+            DialogResult result = MessageBox.Show("Хотите сохранить изменения в '" + fileName + "'?", AppSettings.AppTitle, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
             if (result == DialogResult.Yes)
             {
                 result = SaveFile();
@@ -867,10 +866,10 @@ namespace animatedgifeditor
                 // Otherwise the full image is stored.
                 if ((_frames[newIndex - 1].DisposalMethod == DisposalMethod.DoNotDispose) && (frame.TransparentColour != Color.Empty))
                 {
-                    var imgPreviewVisual = GetVisualImageWithoutSubtitle(newIndex - 1);
+                    var imgPreviousVisual = GetVisualImageWithoutSubtitle(newIndex - 1);
                     var imgThisVisual = GetVisualImageWithoutSubtitle(newIndex);
-                    img = (Bitmap)animatedgifrecorder.BitmapOperations.Subtract(imgPreviewVisual, imgThisVisual, frame.TransparentColour);
-                    imgPreviewVisual.Dispose();
+                    img = animatedgifrecorder.BitmapOperations.Subtract(imgPreviousVisual, imgThisVisual, frame.TransparentColour);
+                    imgPreviousVisual.Dispose();
                     imgThisVisual.Dispose();
                 }
                 else
@@ -905,7 +904,7 @@ namespace animatedgifeditor
 
                 // The delay is shown in seconds, with 1 or 2 decimals. For example, a delay of 15
                 // shows as 0.15.
-                decimal duration = decimal.Round((decimal)frame.Delay / new decimal(100), 2);
+                decimal duration = decimal.Round(frame.Delay / 100m, 2);
                 if (duration == decimal.Round(duration, 1))
                 {
                     tsnudDelay.NumericUpDown.DecimalPlaces = 1;

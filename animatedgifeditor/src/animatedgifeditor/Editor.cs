@@ -12,7 +12,6 @@ namespace animatedgifeditor
     using System.Runtime.InteropServices;
     using System.Windows.Media.Imaging;
     using System.Windows.Forms;
-    using DisposalMethod = animatedgifeditor.DisposalMethodItem;
 
     public partial class Editor : Form
     {
@@ -88,10 +87,9 @@ namespace animatedgifeditor
 
         void tsmiOpenTemplatesFolder_Click(object sender, System.EventArgs e)
         {
-            Process folder=new Process();
-            ProcessStartInfo startInfo = folder.StartInfo;
-            startInfo.FileName = AppSettings.AppDataTemplatesFolder;
-            folder.Start();
+            Process process=new Process();
+            process.StartInfo.FileName = AppSettings.AppDataTemplatesFolder;
+            process.Start();
         }
 
         void tsmiHtmlPage_Click(object sender, System.EventArgs e)
@@ -177,8 +175,7 @@ namespace animatedgifeditor
 				
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
-                    string[] filenames;
-                    filenames = dlg.FileNames;
+                    string[] filenames = dlg.FileNames;
 
                     if (filenames.Length > 1)
                         filenames = SortFileNames(filenames);
@@ -230,13 +227,13 @@ namespace animatedgifeditor
                     itemsNotToDelete.Add(itemToCheck);
             }
 			
-            int indexOfLinkedItemDeleted=-1;
+            int indexOfPreviousKeptItem=-1;
             foreach (ListViewItem itemNotToDelete in itemsNotToDelete)
             {
                 // A gap of more than one from the previous kept index means frames between them
                 // were deleted. This frame was stored as a difference against a frame that no
                 // longer exists, so its image must be rebuilt.
-                if (itemNotToDelete.Index - indexOfLinkedItemDeleted > 1)
+                if (itemNotToDelete.Index - indexOfPreviousKeptItem > 1)
                 {//bisogna controllare se le immagini cancellate hanno influenzato la trasparenza rispetto quella precedente
 			        if (itemNotToDelete.Index+1<_frames.Count)//a meno che non sia l'ultima immagine...
 			        {
@@ -250,7 +247,7 @@ namespace animatedgifeditor
                         {
                             // No kept frame precedes this one, so its full visual image becomes
                             // its stored image instead of a difference.
-                            if (indexOfLinkedItemDeleted == -1)
+                            if (indexOfPreviousKeptItem == -1)
                             {//le precedenti sono state cancellate
                                 if(!File.Exists(_images[itemNotToDelete.Index].ImageFile))
                                     GetVisualImage(itemNotToDelete.Index).Dispose();//if currently the subtitled file doesn't exist, generate it
@@ -259,7 +256,7 @@ namespace animatedgifeditor
                             }
                             else
                             {
-                                Bitmap bitmapPrevious = Editor.GetVisualImageWithoutSubtitle(indexOfLinkedItemDeleted);
+                                Bitmap bitmapPrevious = Editor.GetVisualImageWithoutSubtitle(indexOfPreviousKeptItem);
                                 Bitmap bitmapCurrent = Editor.GetVisualImageWithoutSubtitle(itemNotToDelete.Index);
                                 // Rebuilds the frame as the difference from the nearest kept
                                 // earlier frame. Pixels that are unchanged become the transparent
@@ -276,7 +273,7 @@ namespace animatedgifeditor
                 
                 // Every kept item updates this, so it always holds the nearest kept frame before
                 // the next one checked.
-                indexOfLinkedItemDeleted = itemNotToDelete.Index;
+                indexOfPreviousKeptItem = itemNotToDelete.Index;
             }
 
             // Removal goes from the highest index down, so the indices still to be removed stay
@@ -555,11 +552,11 @@ namespace animatedgifeditor
 		void PrepareDisposalMethodCombo()
 		{
 			tscboDisposalMethod.Items.Clear();
-			List<DisposalMethod> disposalMethods = new List<DisposalMethod>();
-			disposalMethods.Add(new DisposalMethod(gifengine.DisposalMethod.DoNotDispose));
-			disposalMethods.Add(new DisposalMethod(gifengine.DisposalMethod.RestoreToPrevious));
-			disposalMethods.Add(new DisposalMethod(gifengine.DisposalMethod.RestoreToBackgroundColor));
-			disposalMethods.Add(new DisposalMethod(gifengine.DisposalMethod.NoDisposalOrUnspecified));
+			List<DisposalMethodItem> disposalMethods = new List<DisposalMethodItem>();
+			disposalMethods.Add(new DisposalMethodItem(gifengine.DisposalMethod.DoNotDispose));
+			disposalMethods.Add(new DisposalMethodItem(gifengine.DisposalMethod.RestoreToPrevious));
+			disposalMethods.Add(new DisposalMethodItem(gifengine.DisposalMethod.RestoreToBackgroundColor));
+			disposalMethods.Add(new DisposalMethodItem(gifengine.DisposalMethod.NoDisposalOrUnspecified));
 			tscboDisposalMethod.ComboBox.BindingContext = this.BindingContext;
 			tscboDisposalMethod.ComboBox.DataSource = disposalMethods;
 			tscboDisposalMethod.ComboBox.DisplayMember = "Name";
@@ -695,7 +692,7 @@ namespace animatedgifeditor
             //to get the right image we have to take first one propertyItem
 
             int modifiedFrameIndex = 0;
-            byte[] delays = _animatedImage.GetPropertyItem(0x5100).Value;
+            byte[] delays = _animatedImage.GetPropertyItem(Helper.PropertyTagFrameDelay).Value;
             // Property 0x5100 holds the frame delays as 4-byte integers, one per frame. Leading
             // frames with delay 0 are skipped, so the first visual image is the first frame that
             // is actually shown. Example: delays 0,0,10 start the visual list at frame index 2.
@@ -779,13 +776,13 @@ namespace animatedgifeditor
         void ReLoadGif()
         {
             // delete subtitled visual images
-            foreach (ImageInfo dg in _images)
+            foreach (ImageInfo imageInfo in _images)
             {
-                if (File.Exists(dg.ImageFile))
+                if (File.Exists(imageInfo.ImageFile))
                 {
                     try
                     {
-                        File.Delete(dg.ImageFile);
+                        File.Delete(imageInfo.ImageFile);
                     }
                     catch
                     { 
@@ -798,7 +795,7 @@ namespace animatedgifeditor
             int frameCount = _animatedImage.GetFrameCount(frameDimension);
             // The same delay rule as LoadGif is used, so only frames shown on screen get visual
             // entries.
-            byte[] delays = _animatedImage.GetPropertyItem(0x5100).Value;
+            byte[] delays = _animatedImage.GetPropertyItem(Helper.PropertyTagFrameDelay).Value;
             for (int modifiedFrameIndex = 0; modifiedFrameIndex < frameCount; modifiedFrameIndex++)
             {
                 if (BitConverter.ToInt32(delays, 4 * modifiedFrameIndex) > 0)
@@ -856,8 +853,7 @@ namespace animatedgifeditor
             // _decoder.Frames, not with _frames.
             foreach (gifengine.GifFrame decFrame in _decoder.Frames)
             {
-                bool skipFrame = false;
-                skipFrame = (decFrame.Delay == 0);
+                bool skipFrame = (decFrame.Delay == 0);
                 if (!skipFrame)
                 {
                     Frame frame = new Frame(realImages[indexBitmapDecoder]);
@@ -992,7 +988,7 @@ namespace animatedgifeditor
 
         List<gifengine.FrameImageInfo> GetRealImages(string gifFileFullName)
         {
-            List<gifengine.FrameImageInfo> imagesFileFullName = new List<gifengine.FrameImageInfo>();
+            List<gifengine.FrameImageInfo> frameImages = new List<gifengine.FrameImageInfo>();
             using (Stream imageStreamSource = new FileStream(gifFileFullName, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 BitmapDecoder decoder = new GifBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.None);
@@ -1004,15 +1000,13 @@ namespace animatedgifeditor
                 int differenceProgressBar = tspbProgress.Maximum - tspbProgress.Value;//tspbProgress.Maximum = 2 * _animatedImage.GetFrameCount(frameDimension)
                 double ratio =(double)differenceProgressBar / (double)decoder.Frames.Count;
                 
-                int frameIndex = 0;
                 foreach (BitmapFrame bitmapframe in decoder.Frames)
                 {
-                    frameIndex++;
                     string frameFile = Helper.TempFileName();
                     this.SaveBitmapSource(bitmapframe, frameFile);
 
                     gifengine.FrameImageInfo imageFileInfo = new gifengine.FrameImageInfo(frameFile, new Size(bitmapframe.PixelWidth, bitmapframe.PixelHeight));
-                    imagesFileFullName.Add(imageFileInfo);
+                    frameImages.Add(imageFileInfo);
                     progressValue += ratio;
                     // Rounding can push the value past the maximum, which the progress bar would
                     // reject.
@@ -1025,7 +1019,7 @@ namespace animatedgifeditor
             }
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            return imagesFileFullName;
+            return frameImages;
         }
         List<Bitmap> GetIndexedImages(string gifFileFullName)
         {
@@ -1039,10 +1033,8 @@ namespace animatedgifeditor
                 int differenceProgressBar = tspbProgress.Maximum - tspbProgress.Value;//tspbProgress.Maximum = 2 * _animatedImage.GetFrameCount(frameDimension)
                 double ratio =(double)differenceProgressBar / (double)decoder.Frames.Count;
                 
-                int frameIndex = 0;
                 foreach (BitmapFrame bitmapframe in decoder.Frames)
                 {
-                    frameIndex++;
                     Bitmap indexedImage = this.BitmapFromSource(bitmapframe);
                     indexedBitmaps.Add(indexedImage);
                     progressValue += ratio;
@@ -1060,10 +1052,9 @@ namespace animatedgifeditor
             try
             {
                 //save temp image
-                BitmapEncoder encoder;
                 // Frames are written as TIFF so the decoded pixels are kept without loss. Errors
                 // are swallowed, and false is returned.
-                encoder = new TiffBitmapEncoder();
+                BitmapEncoder encoder = new TiffBitmapEncoder();
                 encoder.Frames.Add(bitmapsource);
                 using (Stream saveImageStream = File.Create(filename))
                 {

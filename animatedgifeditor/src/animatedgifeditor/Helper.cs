@@ -24,7 +24,7 @@ namespace animatedgifeditor
 
     internal static class Helper
     {
-        private const int PropertyTagFrameDelay = 0x5100;
+        internal const int PropertyTagFrameDelay = 0x5100;
 
         /// <summary>
         /// Загружает изображение, не блокируя файл. У многокадрового GIF каждый кадр получает в свойстве 0x5100

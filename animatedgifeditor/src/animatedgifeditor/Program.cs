@@ -312,7 +312,7 @@ namespace animatedgifeditor
 				Configuration config = Config();
 				// A missing key throws and ends at DefaultValue. A present key returns its value,
 				// even when that value is empty.
-				string value = Convert.ToString(config.AppSettings.Settings[key].Value);
+				string value = config.AppSettings.Settings[key].Value;
 				return value ?? DefaultValue;
 			}
 			catch
@@ -497,7 +497,7 @@ namespace Loader
                 // Property values come from ComponentResourceManager, which does its own lookup
                 // using CurrentUICulture. The stream read above only decides whether to go on and
                 // supplies the key names checked for collection items.
-                System.ComponentModel.ComponentResourceManager resources2 = new System.ComponentModel.ComponentResourceManager(cls);
+                System.ComponentModel.ComponentResourceManager resourceManager = new System.ComponentModel.ComponentResourceManager(cls);
 
                 for (int i = 0; i < fields.Length; i++)
                 {
@@ -548,7 +548,7 @@ namespace Loader
                             if (name != null && name != "")
                             {
                                 // This applies every "name.Property" entry, e.g. "button1.Text".
-                                resources2.ApplyResources(val, name);
+                                resourceManager.ApplyResources(val, name);
 
                                 //Detect localizable collections
                                 System.ComponentModel.PropertyDescriptorCollection properties = System.ComponentModel.TypeDescriptor.GetProperties(val);
@@ -573,7 +573,7 @@ namespace Loader
 
                                                 if (loaded.ContainsKey(col_item_name))
                                                 {
-                                                    object itm = resources2.GetObject(col_item_name);
+                                                    object itm = resourceManager.GetObject(col_item_name);
                                                     // Lists that refuse assignment keep their current
                                                     // item.
                                                     try { ((System.Collections.IList)col)[c] = itm; }
@@ -593,13 +593,13 @@ namespace Loader
                 }//All fields in the class
 
                 // Is the boject localizable? I can't find a property the mimics the is localizable property in VS, so I use this check
-                try { resources2.ApplyResources(obj, "$this"); }
+                try { resourceManager.ApplyResources(obj, "$this"); }
                 catch { }
 
                 //Special check for the container, if that exists
                 if (loaded.ContainsKey("$this.AutoScaleDimensions"))
                 {
-                    object val = resources2.GetObject("$this.AutoScaleDimensions");
+                    object val = resourceManager.GetObject("$this.AutoScaleDimensions");
                     if (val is Size)
                     {
                         ((System.Windows.Forms.ContainerControl)obj).AutoScaleDimensions = new System.Drawing.SizeF((float)((Size)val).Width, (float)((Size)val).Height);

@@ -48,8 +48,8 @@ namespace animatedgifeditor
 						while (!sr.EndOfStream)
 						{
 							bool ok = false;
-							decimal decValue = -1;
-							decimal decValue2 = -1;
+							decimal startTime = -1;
+							decimal endTime = -1;
 							string sr_line = sr.ReadLine();
 							string sr_line_txt = string.Empty;
 							if (!string.IsNullOrEmpty(sr_line))
@@ -62,7 +62,7 @@ namespace animatedgifeditor
 								{
 									sr_line_txt = tabbedLine[1];
 								}
-								string value = tabbedLine[0].Substring(0);
+								string value = tabbedLine[0];
 								if (value.Contains("-"))
 								{
 									string[] times = value.Split(new char[] { '-' }, 2, StringSplitOptions.RemoveEmptyEntries);
@@ -70,23 +70,23 @@ namespace animatedgifeditor
 									// 3; a leading sign, thousands separators or a comma decimal
 									// fail to parse, and the line becomes a note.
 									ok = times.Length == 2
-										&& decimal.TryParse(times[0], NumberStyles.AllowDecimalPoint, ci, out decValue)
-										&& decimal.TryParse(times[1], NumberStyles.AllowDecimalPoint, ci, out decValue2);
+										&& decimal.TryParse(times[0], NumberStyles.AllowDecimalPoint, ci, out startTime)
+										&& decimal.TryParse(times[1], NumberStyles.AllowDecimalPoint, ci, out endTime);
 								}
 								else
 								{
-									ok = decimal.TryParse(value, NumberStyles.AllowDecimalPoint, ci, out decValue);
+									ok = decimal.TryParse(value, NumberStyles.AllowDecimalPoint, ci, out startTime);
 								}
 							}
 							if (ok)
 							{
-								subTitles.Add(new Subtitle(sr_line_txt, decValue));
-								// Only a range sets decValue2, and it cannot parse negative, so -1
+								subTitles.Add(new Subtitle(sr_line_txt, startTime));
+								// Only a range sets endTime, and it cannot parse negative, so -1
 								// marks "no end time"; the empty caption at the end time clears
 								// the text shown.
-								if (decValue2 != -1)
+								if (endTime != -1)
 								{
-									subTitles.Add(new Subtitle(string.Empty, decValue2));
+									subTitles.Add(new Subtitle(string.Empty, endTime));
 								}
 							}
 							else if (!ok && sr_line != null)
@@ -100,8 +100,7 @@ namespace animatedgifeditor
 			// Notes are joined with "\n" whatever the file's own line endings were.
 			if (textInfoLines.Count > 0)
 			{
-				string[] infoArray = textInfoLines.ToArray();
-				textInfo = string.Join("\n", infoArray);
+				textInfo = string.Join("\n", textInfoLines.ToArray());
 			}
 			return subTitles;
 		}
