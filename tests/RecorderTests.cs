@@ -367,7 +367,7 @@ public class RecorderTests : IDisposable
             {
                 Form dialog = OpenForm("WhatToDoDialog");
                 ((RadioButton)Find(dialog, c => c.Text == "Открыть папку")).Checked = true;
-                ((Button)dialog.AcceptButton).PerformClick();
+                dialog.AcceptButton.PerformClick();
             });
             WaitFor(() => recordArea.IsDisposed, "the frame to close");
             WaitFor(() => File.Exists(log), "explorer.exe");
